@@ -1,0 +1,140 @@
+using System;
+using Belverel.DataSync;
+using Belverel.DataSync.Interfaces;
+using Belverel.MirraSql.SqlServer;
+using Belverel.MirraSql.SqlServer.DbSchema;
+
+/// <summary>
+/// Copies one schema between two database servers, schema first and then data.
+/// </summary>
+public sealed class DatabaseSyncJob
+{
+    private readonly IDataSourceSecurityService _securityService;
+    private readonly IDataSourceLog _log;
+    private readonly string _sourceConnectionString;
+    private readonly string _destConnectionString;
+    private readonly string _projectName;
+    private string _tableName = "dbo";
+    private bool _runSchemaSync = true;
+    private bool _runDataSync = true;
+
+    public DatabaseSyncJob(IDataSourceSecurityService securityService, IDataSourceLog log,
+        string sourceConnectionString, string destConnectionString, string tableName, string projectName)
+    {
+        _securityService = securityService ?? throw new ArgumentNullException(nameof(securityService));
+        _log = log ?? throw new ArgumentNullException(nameof(log));
+        _sourceConnectionString = sourceConnectionString ?? throw new ArgumentNullException(nameof(sourceConnectionString));
+        _destConnectionString = destConnectionString ?? throw new ArgumentNullException(nameof(destConnectionString));
+        // A null table name keeps the current value, "dbo", so the setter never receives null from
+        // here.
+        SetTableName(tableName ?? GetTableName());
+        _projectName = projectName ?? throw new ArgumentNullException(nameof(projectName));
+    }
+
+    public string GetTableName()
+    {
+        return _tableName;
+    }
+
+    public void SetTableName(string value)
+    {
+        _tableName = value;
+    }
+
+    public string GetProjectName()
+    {
+        return _projectName;
+    }
+
+    public bool ShouldRunSchemaSync()
+    {
+        return _runSchemaSync;
+    }
+
+    public void SetRunSchemaSync(bool value)
+    {
+        _runSchemaSync = value;
+    }
+
+    public bool ShouldRunDataSync()
+    {
+        return _runDataSync;
+    }
+
+    public void SetRunDataSync(bool value)
+    {
+        _runDataSync = value;
+    }
+
+    public SynchronisationOperationResult Run()
+    {
+        // When the source has no matching table, neither step runs and the result reports failure.
+        if (HasSourceTable(_securityService, _log, _sourceConnectionString, GetTableName(), GetProjectName()))
+        {
+            if (ShouldRunSchemaSync())
+            {
+                SynchronisationOperationResult schemaResult = SyncSource(_securityService, _log, _sourceConnectionString, _destConnectionString, GetTableName(), GetProjectName());
+                // A failed schema step stops the run, so data is never copied into a schema that
+                // did not update.
+                if (!schemaResult.CompletedSuccessfully)
+                {
+                    return schemaResult;
+                }
+            }
+
+            if (ShouldRunDataSync())
+            {
+                return SyncData(_securityService, _log, _sourceConnectionString, _destConnectionString, GetTableName(), GetProjectName());
+            }
+        }
+
+        // Also reached when the table exists but the data step is turned off, so a schema-only run
+        // reports CompletedSuccessfully as false.
+        return new SynchronisationOperationResult { CompletedSuccessfully = false };
+    }
+
+    private static bool HasSourceTable(IDataSourceSecurityService securityService, IDataSourceLog log,
+        string sourceConnectionString, string tableName, string projectName)
+    {
+        return SqlDataSourceReader.GetTableCount(sourceConnectionString, tableName, projectName) > 0;
+    }
+
+    private static SynchronisationOperationResult SyncData(IDataSourceSecurityService securityService, IDataSourceLog log,
+        string sourceConnectionString, string destConnectionString, string tableName, string projectName)
+    {
+        var source = new SqlDataSourceReader(securityService, sourceConnectionString, tableName, projectName);
+        // Deletes are allowed only on the destination, so rows missing from the source are removed
+        // there.
+        var dest = new SqlDataSourceReader(securityService, destConnectionString, tableName, projectName) { EnableDelete = true };
+
+        var project = new SynchronisationProject()
+        {
+            SourceData = source,
+            DestData = dest,
+            Map = dest.GetDefaultDataSchema().ToAutoMap(source.GetDefaultDataSchema())
+        };
+
+        return new SynchronisationOperation { Log = log }.Execute(project);
+    }
+
+    private static SynchronisationOperationResult SyncSource(IDataSourceSecurityService securityService, IDataSourceLog log,
+        string sourceConnectionString, string destConnectionString, string tableName, string projectName)
+    {
+        var source = new DbSchemaDataSourceReader(securityService, sourceConnectionString, tableName, projectName);
+        // Changes are executed against the destination, not only traced, and objects missing from
+        // the source may be dropped.
+        var dest = new DbSchemaDataSourceReader(securityService, destConnectionString, tableName, projectName) { OutputSqlTrace = false, DoNotExecute = false, EnableDelete = true };
+
+        // Create a new Sync Project
+        var project = new SynchronisationProject()
+        {
+            SourceData = source,
+            DestData = dest,
+            Map = source.GetDefaultDataSchema()
+        };
+
+        // Create Operation and Execute
+        var operation = new SynchronisationOperation { Log = log };
+        return operation.Execute(project);
+    }
+}
