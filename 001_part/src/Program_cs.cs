@@ -462,6 +462,15 @@ internal static partial class Program
         public static Action<ParseResult>? ExitAction;
         public static Action<ParseResult>? HelpAction;
         public static Func<string, bool>? IsArgumentPredicate;
+
+        internal void fj(ParseResult pr) => CheckExpiry();
+
+        internal void fk(ParseResult pr) => PrintVersionAndCopyright();
+
+        /// <summary>
+        /// True for the arguments that ask for help, so the banner heads the help text.
+        /// </summary>
+        internal bool fj(string arg) => arg is "-h" or "--help" or "-?";
     }
 
     private sealed partial class ProgramContext
@@ -470,6 +479,14 @@ internal static partial class Program
         public SyncCli Commands = null!;
         public ConsoleDataSourceLog Logger = null!;
         public string ConfigFolder = null!;
+
+        internal int fp(ParseResult pr) => DoSynchronisation(pr, SecurityService, Commands, Logger, ConfigFolder);
+
+        internal int fq(ParseResult pr) => SetCommand(pr, Commands, ConfigFolder);
+
+        internal int fr(ParseResult pr) => VerifyCommand(pr, SecurityService, Commands, ConfigFolder);
+
+        internal int fs(ParseResult pr) => ListCommand(ConfigFolder);
     }
 }
 
@@ -603,6 +620,13 @@ public sealed partial class StaticDataReaderProvider : DataReaderProviderBase
     {
         public string rowName = null!;
         public StaticDataReaderProvider owner = null!;
+
+        internal object? hb(DataSchemaItem item, string columnName) => item.ColumnName switch
+        {
+            "SqlCxnString" => owner.fileName,
+            "Name" => rowName,
+            _ => null
+        };
     }
 }
 

@@ -8,11 +8,16 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
 {
     private string _source = "dbo";
 
+    /// <summary>
+    /// The table the rows describe: the one VerifyConnections binds the destination reader to.
+    /// </summary>
+    private static readonly string TableName = StringResolver.ca(-557728311);
+
     internal static class ColumnName
     {
         internal const string RowId = "RowId";
         internal const string ProjectName = "ProjectName";
-        internal const string Title = "Title";
+        internal const string Title = "TableName";
         internal const string OnInsert = "OnInsert";
         internal const string OnUpdate = "OnUpdate";
         internal const string OnDelete = "OnDelete";
@@ -23,21 +28,21 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
         internal const string Created = "Created";
         internal const string Modified = "Modified";
 
-        internal const string Id = "Id";
+        internal const string Id = "Schema";
         internal const string ObjectType = "ObjectType";
-        internal const string PresetKey = "PresetKey";
-        internal const string LookupType = "LookupType";
+        internal const string PresetKey = "Name";
+        internal const string LookupType = "DataType";
         internal const string Length = "Length";
         internal const string Precision = "Precision";
         internal const string Scale = "Scale";
-        internal const string Skip = "Skip";
-        internal const string DefaultValue = "DefaultValue";
-        internal const string HasChanges = "HasChanges";
-        internal const string Tracked = "Tracked";
-        internal const string AllowUpdate = "AllowUpdate";
-        internal const string System = "System";
-        internal const string SchemaText = "SchemaText";
-        internal const string KeyFields = "KeyFields";
+        internal const string Skip = "NotNull";
+        internal const string DefaultValue = "ColumnDefault";
+        internal const string HasChanges = "IsIdentity";
+        internal const string Tracked = "IsPrimaryKey";
+        internal const string AllowUpdate = "IsClustered";
+        internal const string System = "IsUnique";
+        internal const string SchemaText = "Include";
+        internal const string KeyFields = "Columns";
     }
 
     enum ColumnType
@@ -90,8 +95,8 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
         // Primary-key row on RowId, tracked and updatable.
         row1 = table.NewRow();
         row1[ColumnName.Id] = GetRowId();
-        row1[ColumnName.ObjectType] = "RowCount";
-        row1[ColumnName.Title] = "Row Count";
+        row1[ColumnName.ObjectType] = "TABLE_CONSTRAINT";
+        row1[ColumnName.Title] = TableName;
         row1[ColumnName.PresetKey] = primaryKeyName;
         row1[ColumnName.LookupType] = null;
         row1[ColumnName.Length] = 0;
@@ -116,8 +121,8 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
         // updatable.
         row2 = table.NewRow();
         row2[ColumnName.Id] = GetRowId();
-        row2[ColumnName.ObjectType] = "RowCount";
-        row2[ColumnName.Title] = "Row Count";
+        row2[ColumnName.ObjectType] = "TABLE_CONSTRAINT";
+        row2[ColumnName.Title] = TableName;
         row2[ColumnName.PresetKey] = indexName;
         row2[ColumnName.LookupType] = null;
         row2[ColumnName.Length] = 0;
@@ -134,6 +139,49 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
         table.Rows.Add(row2);
 
         return table;
+    }
+
+    /// <summary>
+    /// Sets the schema the rows describe.
+    /// </summary>
+    public void bb(string profile) => _source = profile;
+
+    string GetRowId() => _source;
+
+    DataTableStoreRow AddColumn(DataTableStore table, string name, int length, bool allowNull, bool unique, bool primaryKey)
+        => AddColumn(table, name, typeof(string), length, allowNull, unique, primaryKey);
+
+    /// <summary>
+    /// A column row of the table; a primary key column is also clustered.
+    /// </summary>
+    DataTableStoreRow AddColumn(DataTableStore table, string name, Type type, int length, bool allowNull, bool unique, bool primaryKey)
+    {
+        var row = table.NewRow();
+        row[ColumnName.Id] = GetRowId();
+        row[ColumnName.ObjectType] = "TABLE_COLUMN";
+        row[ColumnName.Title] = TableName;
+        row[ColumnName.PresetKey] = name;
+        row[ColumnName.LookupType] = ToColumnType(type, length).ToString();
+        row[ColumnName.Length] = length;
+        row[ColumnName.Precision] = 0;
+        row[ColumnName.Scale] = 0;
+        row[ColumnName.Skip] = !allowNull;
+        row[ColumnName.DefaultValue] = "None";
+        row[ColumnName.HasChanges] = false;
+        row[ColumnName.Tracked] = primaryKey;
+        row[ColumnName.AllowUpdate] = primaryKey;
+        row[ColumnName.System] = unique;
+        row[ColumnName.SchemaText] = null;
+        row[ColumnName.KeyFields] = null;
+        return row;
+    }
+
+    static ColumnType ToColumnType(Type type, int length)
+    {
+        if (type == typeof(int)) return ColumnType.Integer;
+        if (type == typeof(long)) return ColumnType.BigInteger;
+        if (type == typeof(DateTime)) return ColumnType.DateTime;
+        return length > 0 && length <= 4000 ? ColumnType.VarString : ColumnType.Text;
     }
 
     /// <summary>

@@ -164,6 +164,39 @@ public sealed partial class SyncCli
             null, null, new[] { GetFirstSubcommand(), GetSecondSubcommand(), GetThirdSubcommand() });
     }
 
+    Command ej()
+    {
+        SetTablesArgument(new Argument<string[]>("tables") { Arity = ArgumentArity.OneOrMore, Description = "The tables to synchronise" });
+        SetNameOption(Option<string>("--name", "-n", "The saved connection to use"));
+        SetProfileOption(Option<string>("--profile", "-p", "The SQL schema to write into", () => "dbo"));
+        SetConfirmOption(Option<bool>("--yes", "-y", "Answer yes: skip the schema step"));
+        SetVerboseOption(Option<bool>("--verbose", "-v", "Read only the rows changed since the last run"));
+        SetThreadCountOption(Option<int>("--batch", "-b", "The page size", () => 100000));
+        SetLogFileOption(Option<FileInfo>("--log", "-l", "The log file", () => new FileInfo("mirrasql.log")));
+
+        return Command("run", "Synchronise tables from a saved connection",
+            new Option[] { GetNameOption(), GetProfileOption(), GetConfirmOption(), GetVerboseOption(), GetThreadCountOption(), GetLogFileOption() },
+            new Argument[] { GetTablesArgument() });
+    }
+
+    Command em()
+    {
+        SetDataFolderOption(Option<string>("--name", "-n", "The connection's name"));
+        SetSourceOption(Option<string>("--source", "-s", "The source connection string"));
+        SetTargetOption(Option<string>("--dest", "-d", "The destination connection string"));
+
+        return Command("set", "Save a named connection's source and destination",
+            new Option[] { GetDataFolderOption(), GetSourceOption(), GetTargetOption() });
+    }
+
+    Command en()
+    {
+        SetConnectionOption(Option<string>("--name", "-n", "The connection's name"));
+
+        return Command("verify", "Show a named connection's source and destination",
+            new Option[] { GetConnectionOption() });
+    }
+
     // ================================================================
     // Convenience constructors
     // ================================================================

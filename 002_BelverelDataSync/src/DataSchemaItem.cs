@@ -29,6 +29,13 @@ namespace Belverel.DataSync
         }
 
         /// <summary>
+        /// An item without a length limit.
+        /// </summary>
+        public DataSchemaItem(string name, Type dataType, bool unique, bool ignore, bool allowNull) : this(name, dataType, unique, ignore, allowNull, -1)
+        {
+        }
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="DataSchemaItem"/> class.
         /// </summary>
         /// <param name="name">The name.</param>

@@ -22,6 +22,66 @@ namespace Belverel.DataSync
         }
 
         /// <summary>
+        /// Converts a value to dataType (or its nullable form); DBNull, null and blank text give
+        /// null, and text that cannot be read as the type throws.
+        /// </summary>
+        public static object ConvertTo(object value, Type dataType, System.Globalization.CultureInfo culture)
+        {
+            if (value == null || value == DBNull.Value) return null;
+
+            var type = Nullable.GetUnderlyingType(dataType) ?? dataType;
+
+            if (type.IsInstanceOfType(value)) return value;
+
+            if (type == typeof(string))
+            {
+                // Sequences become comma separated text, and an empty one null.
+                if (value is IEnumerable<object> || value is IEnumerable<string>)
+                {
+                    return IsEmptyValue(value) ? null : string.Join(",", (IEnumerable<object>)value);
+                }
+
+                return value is IFormattable formattable ? formattable.ToString(null, culture) : value.ToString();
+            }
+
+            if (type == typeof(string[]))
+            {
+                return value is string list ? list.Split(',') : IsEmptyValue<string>((IEnumerable<object>)value);
+            }
+
+            if (value is string text)
+            {
+                text = text.Trim();
+
+                if (text.Length == 0) return null;
+                if (type == typeof(bool)) return TryConvertTo(text);
+                if (type == typeof(Guid)) return Guid.Parse(text);
+                if (type == typeof(Date)) return new Date(DateTime.Parse(text, culture));
+
+                // Percentages are read as their number.
+                if (IsNumericType(type) && text.EndsWith("%"))
+                {
+                    text = text.Substring(0, text.Length - 1);
+
+                    if (type == typeof(double)) return ToPercent(double.Parse(text, culture));
+                    if (type == typeof(float)) return ToPercent(float.Parse(text, culture));
+
+                    return Convert.ChangeType(ToPercent(decimal.Parse(text, culture)), type, culture);
+                }
+
+                return Convert.ChangeType(text, type, culture);
+            }
+
+            if (type == typeof(Guid) && value is byte[] bytes) return new Guid(bytes);
+            if (type == typeof(Date)) return new Date(value is DateTimeOffset offset ? offset.DateTime : Convert.ToDateTime(value, culture));
+            if (value is Date date) value = date.Value;
+            if (value is DateTimeOffset dateTimeOffset) value = dateTimeOffset.DateTime;
+            if (type.IsEnum) return Enum.ToObject(type, value);
+
+            return Convert.ChangeType(value, type, culture);
+        }
+
+        /// <summary>
         /// Compared ignoring case; any string in neither list goes to Convert.ToBoolean, which
         /// throws on text it cannot read.
         /// </summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Belverel.DataSync.Engine;
 using Belverel.DataSync.Interfaces;
 
 namespace Belverel.DataSync
