@@ -192,7 +192,7 @@ public sealed class DataverseSyncJob
 		var source = new DataverseDbSchemaDataSourceReader(
 			securityService,
 			dataverseUrl,
-			GetProjectName());
+			GetProjectName()) { SchemaName = GetTableName() };
 
 		var dest = new DbSchemaDataSourceReader(
 			securityService,

@@ -621,11 +621,11 @@ public sealed partial class StaticDataReaderProvider : DataReaderProviderBase
         public string rowName = null!;
         public StaticDataReaderProvider owner = null!;
 
-        internal object? hb(DataSchemaItem item, string columnName) => item.ColumnName switch
+        internal object hb(DataSchemaItem item, string columnName) => item.ColumnName switch
         {
             "SqlCxnString" => owner.fileName,
             "Name" => rowName,
-            _ => null
+            _ => null!
         };
     }
 }
