@@ -110,6 +110,8 @@ namespace Microsoft.Data.SqlClient
 
         public bool HasRows => _inner.HasRows;
 
+        public int FieldCount => _inner.FieldCount;
+
         public object this[string name] => this[_inner.GetOrdinal(name)];
 
         public object this[int ordinal] => ToClrValue(_inner.GetValue(ordinal), _inner.GetDataTypeName(ordinal));

@@ -1,0 +1,158 @@
+using System;
+using System.Linq;
+using Belverel.DataSync;
+using Belverel.MirraSql.SqlServer;
+using Belverel.MirraSql.SqlServer.DbSchema;
+using Xunit;
+
+namespace MirraSql.Tests
+{
+    public class SqlServerTests
+    {
+        private const string OrdersTable = @"CREATE TABLE [dbo].[orders] ([id] UNIQUEIDENTIFIER NOT NULL, [title] NVARCHAR(100) NOT NULL,
+            [notes] NVARCHAR(MAX) NULL, [qty] INT NOT NULL, [big] BIGINT NOT NULL, [price] DECIMAL(16,4) NOT NULL, [paid] BIT NOT NULL,
+            [placed] DATETIME NOT NULL, CONSTRAINT [PK_orders] PRIMARY KEY CLUSTERED ([id]))";
+
+        private static readonly Guid First = Guid.NewGuid(), Second = Guid.NewGuid(), Third = Guid.NewGuid();
+
+        private static string NewSource()
+        {
+            var cs = TestSupport.NewDatabase();
+            TestSupport.Exec(cs, OrdersTable);
+            AddOrder(cs, First, "first", null, 1, 10_000_000_000L, 12.3456m, true);
+            AddOrder(cs, Second, "second", "a note", 2, 2, 0.5m, false);
+            AddOrder(cs, Third, "third", "more", 3, 3, 1000m, true);
+            return cs;
+        }
+
+        private static void AddOrder(string cs, Guid id, string title, string notes, int qty, long big, decimal price, bool paid)
+        {
+            TestSupport.Exec(cs, "INSERT INTO [dbo].[orders] ([id], [title], [notes], [qty], [big], [price], [paid], [placed]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+                id, title, notes, qty, big, price, paid, new DateTime(2024, 5, qty, 10, 30, 0));
+        }
+
+        private static string Orders(string cs) => string.Join("\n", TestSupport.Query(cs, "SELECT * FROM [dbo].[orders] ORDER BY [qty]")
+            .Select(r => string.Join("|", r.Select(v => $"{v}:{v.GetType().Name}"))));
+
+        private static SynchronisationOperationResult Sync(string source, string dest, ListLog log = null)
+        {
+            return new DatabaseSyncJob(TestSupport.Security, log ?? new ListLog(), source, dest, "dbo", "orders").Run();
+        }
+
+        [Fact]
+        public void DatabaseSyncJobCreatesTheTableCopiesRowsAndThenOnlyChanges()
+        {
+            var source = NewSource();
+            var dest = TestSupport.NewDatabase();
+
+            var first = Sync(source, dest);
+            Assert.True(first.CompletedSuccessfully);
+            Assert.Equal(3, first.AddCount);
+            Assert.Equal(Orders(source), Orders(dest));
+            Assert.Contains("Guid", Orders(dest));
+
+            var log = new ListLog();
+            var second = Sync(source, dest, log);
+            Assert.Equal((0, 0, 0), (second.AddCount, second.UpdateCount, second.DeleteCount));
+            Assert.Equal(2, log.Lines.Count(l => l.Contains("No Change detected")));
+
+            TestSupport.Exec(source, "UPDATE [dbo].[orders] SET [title] = @p0 WHERE [id] = @p1", "changed", First);
+            TestSupport.Exec(source, "DELETE FROM [dbo].[orders] WHERE [id] = @p0", Second);
+            AddOrder(source, Guid.NewGuid(), "fourth", null, 4, 4, 4m, false);
+
+            var third = Sync(source, dest);
+            Assert.Equal((1, 1, 1), (third.AddCount, third.UpdateCount, third.DeleteCount));
+            Assert.Equal(Orders(source), Orders(dest));
+
+            TestSupport.Exec(source, "ALTER TABLE [dbo].[orders] ADD [region] NVARCHAR(20) NULL");
+            TestSupport.Exec(source, "UPDATE [dbo].[orders] SET [region] = @p0", "north");
+            Sync(source, dest);
+            Assert.Equal(Orders(source), Orders(dest));
+        }
+
+        [Fact]
+        public void TheRowWriterCopiesChangesWithoutBulkCopy()
+        {
+            var source = NewSource();
+            var dest = TestSupport.NewDatabase();
+            TestSupport.Exec(dest, OrdersTable);
+            AddOrder(dest, Second, "old title", null, 2, 2, 0.5m, false);
+            AddOrder(dest, Guid.NewGuid(), "gone", null, 9, 9, 9m, false);
+
+            var sourceReader = new SqlDataSourceReader(TestSupport.Security, source, "dbo", "orders");
+            var destReader = new SqlDataSourceReader(TestSupport.Security, dest, "dbo", "orders") { EnableDelete = true, UseSqlBulkCopy = false };
+            var result = new SynchronisationOperation().Execute(new SynchronisationProject
+            {
+                SourceData = sourceReader,
+                DestData = destReader,
+                Map = destReader.GetDefaultDataSchema().ToAutoMap(sourceReader.GetDefaultDataSchema())
+            });
+
+            Assert.IsType<SqlDataSourceWriter>(destReader.GetWriter());
+            Assert.Equal((2, 1, 1), (result.AddCount, result.UpdateCount, result.DeleteCount));
+            Assert.Equal(Orders(source), Orders(dest));
+        }
+
+        [Fact]
+        public void TheKeyedIncrementalReadReturnsOnlyTheSourceKeys()
+        {
+            var dest = TestSupport.NewDatabase();
+            TestSupport.Exec(dest, "CREATE TABLE [dbo].[items] ([id] INT NOT NULL, [name] NVARCHAR(20) NULL, CONSTRAINT [PK_items] PRIMARY KEY ([id]))");
+            for (var i = 0; i < 1200; i++) TestSupport.Exec(dest, "INSERT INTO [dbo].[items] VALUES (@p0, @p1)", i, "item " + i);
+
+            var reader = new SqlDataSourceReader(TestSupport.Security, dest, "dbo", "items");
+            reader.Initialize(reader.GetDefaultDataSchema(), DataSchemaSide.DataSourceB);
+            var keys = Enumerable.Range(0, 1200).Where(i => i % 2 == 0).Select(i => (object)i).Concat(new object[] { 5000 }).ToList();
+            var table = reader.GetDataTable(reader.SchemaMap.GetDataTable(), new DataTableKeySet(reader.SchemaMap.GetUniqueColumns(), keys));
+
+            Assert.Equal(600, table.Rows.Count);
+            Assert.All(table.Rows, r => Assert.Equal(0, (int)r["id"] % 2));
+        }
+
+        [Fact]
+        public void TableHelpersListCountAndRunSql()
+        {
+            var cs = TestSupport.NewDatabase();
+            TestSupport.Exec(cs, "CREATE TABLE [dbo].[zeta] ([id] INT NOT NULL)");
+            TestSupport.Exec(cs, "CREATE TABLE [dbo].[alpha] ([id] INT NOT NULL)");
+            TestSupport.Exec(cs, "CREATE TABLE [other].[beta] ([id] INT NOT NULL)");
+            TestSupport.Exec(cs, "CREATE VIEW [dbo].[view1] AS SELECT 1 AS [id]");
+            Assert.Equal(2, SqlDataSourceReader.ExecuteNonQuery(cs, "INSERT INTO [dbo].[alpha] VALUES (@p0), (@p1)", 1, 2));
+
+            Assert.Equal(new[] { "alpha", "zeta" }, SqlDataSourceReader.GetTables(cs, "dbo"));
+            Assert.Equal(2, SqlDataSourceReader.GetTableCount(cs, "dbo", "alpha"));
+            Assert.Equal(3, SqlDataSourceReader.ExecuteScalar(cs, "SELECT SUM([id]) FROM [dbo].[alpha]"));
+        }
+
+        [Fact]
+        public void AnEmptySourceTableIsNotSynchronised()
+        {
+            var source = TestSupport.NewDatabase();
+            TestSupport.Exec(source, OrdersTable);
+            var dest = TestSupport.NewDatabase();
+
+            Assert.False(Sync(source, dest).CompletedSuccessfully);
+            Assert.Empty(SqlDataSourceReader.GetTables(dest, "dbo"));
+        }
+
+        [Fact]
+        public void ConnectionNamesBecomeOneRowEach()
+        {
+            var dest = TestSupport.NewDatabase();
+            TestSupport.Exec(dest, "CREATE TABLE [dbo].[connections] ([SqlCxnString] NVARCHAR(200) NOT NULL, [Name] NVARCHAR(50) NOT NULL, CONSTRAINT [PK_connections] PRIMARY KEY ([SqlCxnString], [Name]))");
+            var source = new StaticDataReaderProvider("saved.json", new[] { "alpha", "beta", "gamma" });
+            var destReader = new SqlDataSourceReader(TestSupport.Security, dest, "dbo", "connections");
+
+            var result = new SynchronisationOperation().Execute(new SynchronisationProject
+            {
+                SourceData = source,
+                DestData = destReader,
+                Map = destReader.GetDefaultDataSchema().ToAutoMap(source.GetDefaultDataSchema())
+            });
+
+            Assert.Equal(3, result.AddCount);
+            Assert.Equal(new[] { "saved.json|alpha", "saved.json|beta", "saved.json|gamma" },
+                TestSupport.Query(dest, "SELECT * FROM [dbo].[connections] ORDER BY [Name]").Select(r => $"{r[0]}|{r[1]}"));
+        }
+    }
+}
