@@ -177,7 +177,7 @@ namespace Belverel.MirraSql.Dataverse
                         {
                             var cv = DataSchemaTypeConverter.ConvertTo<string>(result);
 
-                            if (cv.Length > item.Length)
+                            if (cv?.Length > item.Length)
                             {
                                 Log.LogEvent(LogSeverity.Warning, "DataverseDataSourceReader", $"Truncating value of column '{TableName}.{columnName}' from length {cv.Length} to {item.Length}", null, null);
                                 return cv.Substring(0, item.Length);
