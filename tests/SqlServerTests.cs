@@ -3,6 +3,7 @@ using System.Linq;
 using Belverel.DataSync;
 using Belverel.MirraSql.SqlServer;
 using Belverel.MirraSql.SqlServer.DbSchema;
+using Microsoft.Data.SqlClient;
 using Xunit;
 
 namespace MirraSql.Tests
@@ -68,6 +69,60 @@ namespace MirraSql.Tests
             TestSupport.Exec(source, "UPDATE [dbo].[orders] SET [region] = @p0", "north");
             Sync(source, dest);
             Assert.Equal(Orders(source), Orders(dest));
+        }
+
+        private static string SchemaRows(string cs, string table = "orders")
+        {
+            var reader = new DbSchemaDataSourceReader(TestSupport.Security, cs, "dbo", table);
+            return string.Join("\n", reader.GetDataTable().Rows.Select(r => string.Join("|", reader.GetDefaultDataSchema().Map
+                .Select(c => r[c.ColumnName] is string[] list ? string.Join(",", list) : r[c.ColumnName]))));
+        }
+
+        [Fact]
+        public void TheSchemaReaderDescribesTheTableAndItsWriterMakesTheSameOne()
+        {
+            var source = NewSource();
+            TestSupport.Exec(source, "ALTER TABLE [dbo].[orders] ADD CONSTRAINT [UQ_orders_title] UNIQUE NONCLUSTERED ([title], [qty])");
+            var rows = SchemaRows(source).Split('\n');
+
+            Assert.Contains("dbo|TABLE_COLUMN|orders|id|UniqueIdentifier|-1|0|0|True|None|False|True|True|True||", rows);
+            Assert.Contains("dbo|TABLE_COLUMN|orders|title|VarString|100|0|0|True|None|False|False|False|True||", rows);
+            Assert.Contains("dbo|TABLE_COLUMN|orders|notes|Text|-1|0|0|False|None|False|False|False|False||", rows);
+            Assert.Contains("dbo|TABLE_COLUMN|orders|price|Decimal|-1|16|4|True|None|False|False|False|False||", rows);
+            Assert.Contains("dbo|TABLE_COLUMN|orders|big|BigInteger|-1|0|0|True|None|False|False|False|False||", rows);
+            Assert.Contains("dbo|TABLE_CONSTRAINT|orders|PK_orders||0|0|0|False||False|True|True|True||id", rows);
+            Assert.Contains("dbo|TABLE_CONSTRAINT|orders|UQ_orders_title||0|0|0|False||False|False|False|True||title,qty", rows);
+
+            var dest = TestSupport.NewDatabase();
+            var log = new ListLog();
+            var traced = new DbSchemaDataSourceReader(TestSupport.Security, dest, "dbo", "orders") { EnableDelete = true, OutputSqlTrace = true, DoNotExecute = true };
+            new SynchronisationOperation { Log = log }.Execute(new SynchronisationProject
+            {
+                SourceData = new DbSchemaDataSourceReader(TestSupport.Security, source, "dbo", "orders"),
+                DestData = traced,
+                Map = traced.GetDefaultDataSchema()
+            });
+            Assert.Contains(log.Lines, l => l.Contains("CREATE TABLE [dbo].[orders] ([id] UNIQUEIDENTIFIER NOT NULL") && l.Contains("CONSTRAINT [PK_orders] PRIMARY KEY CLUSTERED ([id])"));
+            Assert.Empty(SqlDataSourceReader.GetTables(dest, "dbo"));
+
+            TestSupport.Exec(dest, "CREATE TABLE [dbo].[orders] ([id] UNIQUEIDENTIFIER NOT NULL, [title] NVARCHAR(50) NULL, [extra] INT NULL, CONSTRAINT [PK_old] PRIMARY KEY ([id]))");
+            AddOrder(source, Guid.NewGuid(), "fourth", null, 4, 4, 4m, false);
+            Assert.True(Sync(source, dest).CompletedSuccessfully);
+            Assert.Equal(SchemaRows(source), SchemaRows(dest));
+            Assert.Equal(Orders(source), Orders(dest));
+
+            log = new ListLog();
+            Assert.Equal(0, Sync(source, dest, log).TotalCount);
+            Assert.Equal(2, log.Lines.Count(l => l.Contains("No Change detected")));
+        }
+
+        [Fact]
+        public void AMissingTableOrABadConnectionStringFails()
+        {
+            var source = NewSource();
+
+            Assert.Throws<SqlException>(() => new DatabaseSyncJob(TestSupport.Security, new ListLog(), source, TestSupport.NewDatabase(), "dbo", "missing").Run());
+            Assert.Throws<ArgumentException>(() => Sync("Server=nowhere;Initial Catalog=orders", TestSupport.NewDatabase()));
         }
 
         [Fact]
