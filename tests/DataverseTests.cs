@@ -27,11 +27,11 @@ namespace MirraSql.Tests
         private static SynchronisationOperationResult Verify(string dest, IDataSourceLog log)
         {
             var verify = typeof(SyncCli).Assembly.GetType("Program").GetMethod("VerifyConnections", BindingFlags.NonPublic | BindingFlags.Static);
-            return (SynchronisationOperationResult)verify.Invoke(null, new object[] { TestSupport.Security, log, dest, "dbo", VerifyTable });
+            return (SynchronisationOperationResult)verify.Invoke(null, new object[] { TestSupport.Security, log, dest, "crm", VerifyTable });
         }
 
         /// <summary>
-        /// What DoSynchronisation does after CheckExpiry for each table, with a page size of 2.
+        /// What DoSynchronisation does after CheckExpiry for each table, in the profile crm with a page size of 2.
         /// </summary>
         private static SynchronisationOperationResult[] Run(string source, string dest, string logPath, bool versioned, params string[] tables)
         {
@@ -39,7 +39,7 @@ namespace MirraSql.Tests
             return tables.Select(table =>
             {
                 var log = new FileDataSourceLog(writer, table);
-                var job = new DataverseSyncJob(TestSupport.Security, log, new ConsoleSyncStatus(log, table, "[1/1] " + table), source, dest, "dbo", table, versioned);
+                var job = new DataverseSyncJob(TestSupport.Security, log, new ConsoleSyncStatus(log, table, "[1/1] " + table), source, dest, "crm", table, versioned);
                 job.SetRunSchemaSync(true);
                 job.SetRunDataSync(true);
                 job.SetPageSize(2);
@@ -51,7 +51,7 @@ namespace MirraSql.Tests
         public void TheRunVerifiesThenCopiesTablesAndRerunsIncrementally()
         {
             var source = NewOrganisation(out var orgPath);
-            var dest = TestSupport.NewDestination();
+            var dest = TestSupport.NewDestination("crm");
             var logPath = Path.Combine(TestSupport.NewFolder(), "mirrasql.log");
 
             Assert.True(Verify(dest, new ListLog()).CompletedSuccessfully);
@@ -62,10 +62,10 @@ namespace MirraSql.Tests
             var first = Run(source, dest, logPath, false, "account", "contact");
             Assert.All(first, r => Assert.True(r.CompletedSuccessfully));
             Assert.Equal(new[] { 3, 3 }, first.Select(r => r.AddCount));
-            var contoso = TestSupport.Query(dest, "SELECT [name], [primarycontactid], [industrycode], [revenue], [foundedon], [donotemail], [owneridtype] FROM [dbo].[account] WHERE [versionnumber] = @p0", 1001L).Single();
+            var contoso = TestSupport.Query(dest, "SELECT [name], [primarycontactid], [industrycode], [revenue], [foundedon], [donotemail], [owneridtype] FROM [crm].[account] WHERE [versionnumber] = @p0", 1001L).Single();
             Assert.Equal(new object[] { "Contoso", Guid.Parse("11111111-0000-0000-0000-000000000001"), 3, 1234.56m, new DateTime(2001, 2, 3), true, "systemuser" }, contoso);
-            Assert.Equal(new object[] { 1003L, 3, 3 }, TestSupport.Query(dest, "SELECT [Version], [RowCount], [Added] FROM [dbo].[SyncVersion] WHERE [TableName] = @p0", "account").Single());
-            Assert.Equal(503L, TestSupport.Query(dest, "SELECT [Version] FROM [dbo].[SyncVersion] WHERE [TableName] = @p0", "contact").Single()[0]);
+            Assert.Equal(new object[] { 1003L, 3, 3 }, TestSupport.Query(dest, "SELECT [Version], [RowCount], [Added] FROM [crm].[SyncVersion] WHERE [TableName] = @p0", "account").Single());
+            Assert.Equal(503L, TestSupport.Query(dest, "SELECT [Version] FROM [crm].[SyncVersion] WHERE [TableName] = @p0", "contact").Single()[0]);
             var log = File.ReadAllText(logPath);
             Assert.Contains(" account Synchronization STARTED", log);
             Assert.Contains(" contact Synchronization STARTED", log);
@@ -83,8 +83,8 @@ namespace MirraSql.Tests
             Assert.Equal((1, 1, 0), (versioned[0].SourceRowCount, versioned[0].UpdateCount, versioned[0].AddCount));
             Assert.False(versioned[1].CompletedSuccessfully);
             Assert.Contains("No new changes since the last synchronisation.", File.ReadAllText(logPath));
-            Assert.Equal("Contoso Ltd", TestSupport.Query(dest, "SELECT [name] FROM [dbo].[account] WHERE [versionnumber] = @p0", 1004L).Single()[0]);
-            Assert.Equal(1004L, TestSupport.Query(dest, "SELECT [Version] FROM [dbo].[SyncVersion] WHERE [TableName] = @p0", "account").Single()[0]);
+            Assert.Equal("Contoso Ltd", TestSupport.Query(dest, "SELECT [name] FROM [crm].[account] WHERE [versionnumber] = @p0", 1004L).Single()[0]);
+            Assert.Equal(1004L, TestSupport.Query(dest, "SELECT [Version] FROM [crm].[SyncVersion] WHERE [TableName] = @p0", "account").Single()[0]);
         }
 
         [Fact]

@@ -24,12 +24,12 @@ namespace MirraSql.Tests
         public static string NewDatabase() => $"Data Source={Path.Combine(NewFolder(), "db.sqlite")};Pooling=False";
 
         /// <summary>
-        /// A destination holding the tracking table from the shipped schema file.
+        /// A destination holding the tracking table from the shipped schema file, in the given schema.
         /// </summary>
-        public static string NewDestination()
+        public static string NewDestination(string schema)
         {
             var cs = NewDatabase();
-            SqlDataSourceReader.ExecuteNonQuery(cs, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "SyncVersion.sql")));
+            SqlDataSourceReader.ExecuteNonQuery(cs, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "SyncVersion.sql")).Replace("[dbo]", $"[{schema}]"));
             return cs;
         }
 
