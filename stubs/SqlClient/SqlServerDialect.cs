@@ -120,18 +120,22 @@ namespace Microsoft.Data.SqlClient
                 }
             }
 
-            using (var command = NewCommand(connection, "SELECT sql FROM sqlite_master WHERE name = @p0"))
-            {
-                command.Parameters.AddWithValue("@p0", table);
-
-                foreach (Match m in Constraint.Matches(Convert.ToString(command.ExecuteScalar()) ?? string.Empty))
-                {
-                    definition.Constraints.Add((Unquote(m.Groups["name"].Value), Regex.Replace(m.Groups["type"].Value.ToUpperInvariant(), @"\s+", " "),
-                        m.Groups["columns"].Value.Split(',').Select(c => Unquote(c.Trim())).ToArray()));
-                }
-            }
-
+            definition.Constraints = ReadConstraints(connection, table);
             return definition;
+        }
+
+        /// <summary>
+        /// The named PRIMARY KEY and UNIQUE constraints in the table's stored CREATE statement.
+        /// </summary>
+        private static List<(string Name, string Type, string[] Columns)> ReadConstraints(SqlConnection connection, string table)
+        {
+            using var command = NewCommand(connection, "SELECT sql FROM sqlite_master WHERE name = @p0");
+            command.Parameters.AddWithValue("@p0", table);
+
+            return Constraint.Matches(Convert.ToString(command.ExecuteScalar()) ?? string.Empty)
+                .Select(m => (Unquote(m.Groups["name"].Value), Regex.Replace(m.Groups["type"].Value.ToUpperInvariant(), @"\s+", " "),
+                    m.Groups["columns"].Value.Split(',').Select(c => Unquote(c.Trim())).ToArray()))
+                .ToList();
         }
 
         /// <summary>
@@ -210,7 +214,6 @@ namespace Microsoft.Data.SqlClient
                 var dot = table.IndexOf('.');
                 var schema = table.Substring(0, dot);
                 var name = table.Substring(dot + 1);
-                var definition = ReadTable(connection, table);
 
                 Run(connection, "INSERT INTO INFORMATION_SCHEMA_TABLES VALUES (@p0, @p1, @p2)", schema, name, type == "view" ? "VIEW" : "BASE TABLE");
 
@@ -236,7 +239,7 @@ namespace Microsoft.Data.SqlClient
                     }
                 }
 
-                foreach (var constraint in definition.Constraints)
+                foreach (var constraint in ReadConstraints(connection, table))
                 {
                     Run(connection, "INSERT INTO INFORMATION_SCHEMA_TABLE_CONSTRAINTS VALUES (@p0, @p1, @p2, @p3)", constraint.Name, schema, name, constraint.Type);
 
