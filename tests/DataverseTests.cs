@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Belverel.DataSync;
 using Belverel.DataSync.Interfaces;
 using Belverel.MirraSql.Dataverse;
+using Belverel.MirraSql.SqlServer;
 using Xunit;
 
 namespace MirraSql.Tests
@@ -59,6 +60,11 @@ namespace MirraSql.Tests
             Assert.True(again.CompletedSuccessfully);
             Assert.Equal(0, again.TotalCount);
 
+            var schemaOnly = new DataverseSyncJob(TestSupport.Security, new ListLog(), new ConsoleSyncStatus(new ListLog(), "account", "account"), source, dest, "crm", "account", false);
+            schemaOnly.SetRunDataSync(false);
+            Assert.True(schemaOnly.Run().CompletedSuccessfully);
+            Assert.Equal(0, SqlDataSourceReader.GetTableCount(dest, "crm", "account"));
+
             var first = Run(source, dest, logPath, false, "account", "contact");
             Assert.All(first, r => Assert.True(r.CompletedSuccessfully));
             Assert.Equal(new[] { 3, 3 }, first.Select(r => r.AddCount));
@@ -81,7 +87,7 @@ namespace MirraSql.Tests
 
             var versioned = Run(source, dest, logPath, true, "account", "contact");
             Assert.Equal((1, 1, 0), (versioned[0].SourceRowCount, versioned[0].UpdateCount, versioned[0].AddCount));
-            Assert.False(versioned[1].CompletedSuccessfully);
+            Assert.True(versioned[1].CompletedSuccessfully);
             Assert.Contains("No new changes since the last synchronisation.", File.ReadAllText(logPath));
             Assert.Equal("Contoso Ltd", TestSupport.Query(dest, "SELECT [name] FROM [crm].[account] WHERE [versionnumber] = @p0", 1004L).Single()[0]);
             Assert.Equal(1004L, TestSupport.Query(dest, "SELECT [Version] FROM [crm].[SyncVersion] WHERE [TableName] = @p0", "account").Single()[0]);

@@ -69,11 +69,12 @@ public sealed class DatabaseSyncJob
     public SynchronisationOperationResult Run()
     {
         // When the source has no matching table, neither step runs and the result reports failure.
+        var schemaResult = new SynchronisationOperationResult { CompletedSuccessfully = false };
         if (HasSourceTable(_securityService, _log, _sourceConnectionString, GetTableName(), GetProjectName()))
         {
             if (ShouldRunSchemaSync())
             {
-                SynchronisationOperationResult schemaResult = SyncSource(_securityService, _log, _sourceConnectionString, _destConnectionString, GetTableName(), GetProjectName());
+                schemaResult = SyncSource(_securityService, _log, _sourceConnectionString, _destConnectionString, GetTableName(), GetProjectName());
                 // A failed schema step stops the run, so data is never copied into a schema that
                 // did not update.
                 if (!schemaResult.CompletedSuccessfully)
@@ -88,9 +89,9 @@ public sealed class DatabaseSyncJob
             }
         }
 
-        // Also reached when the table exists but the data step is turned off, so a schema-only run
-        // reports CompletedSuccessfully as false.
-        return new SynchronisationOperationResult { CompletedSuccessfully = false };
+        // With the data step turned off, a schema-only run returns the schema step's result; with
+        // both steps off it reports CompletedSuccessfully as false.
+        return schemaResult;
     }
 
     private static bool HasSourceTable(IDataSourceSecurityService securityService, IDataSourceLog log,

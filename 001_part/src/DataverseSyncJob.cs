@@ -64,13 +64,14 @@ public sealed class DataverseSyncJob
 
 	public SynchronisationOperationResult Run()
 	{
-		// An unchanged versioned source skips both schema and data steps, and the run still
-		// returns a failed result.
+		// An unchanged versioned source skips both schema and data steps and returns a successful
+		// result with nothing counted.
+		var schemaResult = new SynchronisationOperationResult { CompletedSuccessfully = false };
 		if (HasNewVersion(_dataverseUrl, _sqlConnectionString, GetTableName(), GetProjectName()))
 		{
 			if (ShouldRunSchemaSync())
 			{
-				var schemaResult = SyncSchema(_securityService, _log, _syncStatus, _dataverseUrl, _sqlConnectionString);
+				schemaResult = SyncSchema(_securityService, _log, _syncStatus, _dataverseUrl, _sqlConnectionString);
 				if (!schemaResult.CompletedSuccessfully)
 				{
 					return schemaResult;
@@ -85,9 +86,11 @@ public sealed class DataverseSyncJob
 		else if (IsVersioned())
 		{
 			_log.LogEvent(LogSeverity.Info, GetProjectName(), "No new changes since the last synchronisation.");
+			schemaResult.CompletedSuccessfully = true;
 		}
 
-		return new SynchronisationOperationResult { CompletedSuccessfully = false };
+		// A schema-only run returns the schema step's result.
+		return schemaResult;
 	}
 
 	private bool HasNewVersion(string dataverseUrl, string sqlConnectionString, string tableName, string projectName)

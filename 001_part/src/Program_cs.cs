@@ -191,9 +191,10 @@ internal static partial class Program
                             // Argument 0 is unused by the format string, so the prefix is not
                             // repeated after the one already written by Console.Write.
                             Console.WriteLine(string.Format(
-                                " [OK] Added:{1}, Updated:{2}, Deleted:{3}, Time Taken:{4} Seconds",
+                                " [{5}] Added:{1}, Updated:{2}, Deleted:{3}, Time Taken:{4} Seconds",
                                 tablePrefix, results.AddCount, results.UpdateCount, results.DeleteCount,
-                                Math.Round(DateTime.UtcNow.Subtract(startTime).TotalSeconds, 2)));
+                                Math.Round(DateTime.UtcNow.Subtract(startTime).TotalSeconds, 2),
+                                results.CompletedSuccessfully ? "OK" : "FAILED"));
 
                             if (results.CompletedSuccessfully)
                             {
@@ -201,6 +202,11 @@ internal static partial class Program
                                     string.Format("Synchronisation Results, Source:{0} Dest:{1} Added:{2} Updated:{3} Deleted:{4}",
                                         results.SourceRowCount, results.TargetRowCount, results.AddCount, results.UpdateCount, results.DeleteCount),
                                     null, null);
+                            }
+                            else
+                            {
+                                // A table that did not complete fails the run like one that threw.
+                                syncError = true;
                             }
                         }
                         catch (Exception ex)
