@@ -162,6 +162,17 @@ namespace MirraSql.Tests
         }
 
         [Fact]
+        public void ASchemaFromADataTableKeepsItsNumericTypes()
+        {
+            var table = new System.Data.DataTable();
+            table.Columns.Add("small", typeof(short));
+            table.Columns.Add("tiny", typeof(sbyte));
+            table.Columns.Add("span", typeof(TimeSpan));
+
+            Assert.Equal(new[] { typeof(short), typeof(short), typeof(string) }, new DataSchema(table).Map.Select(i => i.DataType));
+        }
+
+        [Fact]
         public void AnOptionOutsideTheTwoItRunsDoesNotComplete()
         {
             var source = new StaticDataReaderProvider("saved.json", new[] { "alpha" });

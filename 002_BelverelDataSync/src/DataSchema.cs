@@ -56,6 +56,7 @@ namespace Belverel.DataSync
                     case "Boolean":
                     case "DateTime":
                     case "Guid":
+                    case "Int16":
                     case "Int32":
                     case "Int64":
                     case "Decimal":

@@ -8,8 +8,9 @@ namespace Belverel.DataSync
         public const string SCHEMACACHE_PATH = "DATASYNCSCHEMACACHEPATH";
         public const string CONNECTOR_PATH = "DATASYNCCONNECTORPATH";
         /// <summary>
-        /// Resolved under the current user's ApplicationData folder each time it is read.
+        /// The settings folder's name, relative so it is resolved under the common, roaming or
+        /// local application data folder that it is combined with.
         /// </summary>
-        public static string SETTINGS_PATH => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".Dataportability\\Settings.json");
+        public static string SETTINGS_PATH => ".Dataportability";
     }
 }
