@@ -46,6 +46,11 @@ namespace MirraSql.Tests
             var source = NewSource();
             var dest = TestSupport.NewDatabase();
 
+            var schemaOnly = new DatabaseSyncJob(TestSupport.Security, new ListLog(), source, dest, "dbo", "orders");
+            schemaOnly.SetRunDataSync(false);
+            Assert.True(schemaOnly.Run().CompletedSuccessfully);
+            Assert.Equal(0, SqlDataSourceReader.GetTableCount(dest, "dbo", "orders"));
+
             var first = Sync(source, dest);
             Assert.True(first.CompletedSuccessfully);
             Assert.Equal(3, first.AddCount);
@@ -162,6 +167,10 @@ namespace MirraSql.Tests
 
             Assert.Equal(600, table.Rows.Count);
             Assert.All(table.Rows, r => Assert.Equal(0, (int)r["id"] % 2));
+
+            reader.CommandWhere = "WHERE [id] = 1 OR [id] = 2";
+            table = reader.GetDataTable(reader.SchemaMap.GetDataTable(), new DataTableKeySet(reader.SchemaMap.GetUniqueColumns(), keys));
+            Assert.Equal(2, (int)Assert.Single(table.Rows)["id"]);
         }
 
         [Fact]

@@ -300,10 +300,10 @@ namespace Belverel.MirraSql.SqlServer
                     }
 
                     // The user filter and the key filter are joined with AND, so rows must match
-                    // both; the user filter is not wrapped in parentheses here.
+                    // both; the user filter is wrapped in parentheses so an OR in it stays inside.
                     if (!string.IsNullOrEmpty(CommandWhere))
                     {
-                        selectWhere.AppendFormat(" WHERE {0}", CommandWhere);
+                        selectWhere.AppendFormat(" WHERE ({0})", CommandWhere);
                         selectWhere.AppendFormat(" AND [{0}] IN ({1})", keycolumn, paramString);
                     } else
                         selectWhere.AppendFormat(" WHERE [{0}] IN ({1})", keycolumn, paramString);
