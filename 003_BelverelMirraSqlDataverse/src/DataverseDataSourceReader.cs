@@ -45,7 +45,7 @@ namespace Belverel.MirraSql.Dataverse
         {
             var schemaMap = new DataSchemaMapping(SchemaMap, Side);
             var columns = SchemaMap.GetIncludedColumns();
-            var svc = new ServiceClient(this.ConnectionString);            
+            using var svc = new ServiceClient(this.ConnectionString);            
             
             var qe = new QueryExpression(TableName)
             {
@@ -219,7 +219,7 @@ namespace Belverel.MirraSql.Dataverse
         /// </summary>
         public override DataSchema GetDefaultDataSchema()
         {
-            var svc = new ServiceClient(this.ConnectionString);
+            using var svc = new ServiceClient(this.ConnectionString);
             var request = new RetrieveEntityRequest
             {
                 EntityFilters = EntityFilters.Attributes | EntityFilters.Entity,
@@ -240,7 +240,7 @@ namespace Belverel.MirraSql.Dataverse
         public static List<string> GetEntities(string connectionString)
         {
             var entities = new List<string>();
-            var svc = new ServiceClient(connectionString);
+            using var svc = new ServiceClient(connectionString);
             var request = new RetrieveAllEntitiesRequest()
             {
                 EntityFilters = EntityFilters.Entity
@@ -272,7 +272,7 @@ namespace Belverel.MirraSql.Dataverse
         /// </summary>
         public static int GetTableCount(string connectionString, string tableName)
         {
-            var svc = new ServiceClient(connectionString);
+            using var svc = new ServiceClient(connectionString);
 
             // Retrieve records.
             var c = new QueryExpression(tableName)
@@ -290,7 +290,7 @@ namespace Belverel.MirraSql.Dataverse
         /// </summary>
         public static DateTime? GetLastModified(string connectionString, string tableName)
         {
-            var svc = new ServiceClient(connectionString);
+            using var svc = new ServiceClient(connectionString);
 
             // Retrieve records.
             var c = new QueryExpression(tableName)
@@ -312,7 +312,7 @@ namespace Belverel.MirraSql.Dataverse
         /// </summary>
         public static long GetLastVersionNumber(string connectionString, string tableName)
         {
-            var svc = new ServiceClient(connectionString);
+            using var svc = new ServiceClient(connectionString);
 
             // Retrieve records.
             var c = new QueryExpression(tableName)

@@ -32,7 +32,7 @@ namespace Belverel.MirraSql.Dataverse
             var schemaMap = new DataSchemaMapping(SchemaMap, Side);
             var columns = SchemaMap.GetIncludedColumns();
 
-            var svc = new ServiceClient(_connectionString);
+            using var svc = new ServiceClient(_connectionString);
             // Affinity off lets the many per-table requests here be spread over server nodes.
             svc.EnableAffinityCookie = false;
 

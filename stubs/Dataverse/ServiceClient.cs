@@ -18,15 +18,22 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace Microsoft.PowerPlatform.Dataverse.Client
 {
-    public class ServiceClient
+    public class ServiceClient : IDisposable
     {
+        private readonly JsonDocument _document;
         private readonly JsonElement _tables;
 
         public ServiceClient(string connectionString)
         {
             var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
-            _tables = JsonDocument.Parse(File.ReadAllText((string)builder["Url"])).RootElement.GetProperty("tables");
+            _document = JsonDocument.Parse(File.ReadAllText((string)builder["Url"]));
+            _tables = _document.RootElement.GetProperty("tables");
         }
+
+        /// <summary>
+        /// Releases the parsed file; the client cannot be used after this.
+        /// </summary>
+        public void Dispose() => _document.Dispose();
 
         public bool EnableAffinityCookie { get; set; } = true;
 

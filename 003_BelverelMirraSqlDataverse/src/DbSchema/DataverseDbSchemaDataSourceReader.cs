@@ -32,7 +32,7 @@ namespace Belverel.MirraSql.Dataverse.DbSchema
 
         public override DataTableStore GetDataTable(DataTableStore dt)
         {
-            var d = new ServiceClient(ConnectionString);
+            using var d = new ServiceClient(ConnectionString);
 
             var req =  new RetrieveEntityRequest() { EntityFilters = EntityFilters.Entity | EntityFilters.Attributes, LogicalName = TableName };
             
