@@ -45,16 +45,16 @@ internal static partial class Program
             ".MirraSql", "dataconnections");
 
         // --- Wire actions ---
-        context.Commands.GetConfigCommand().SetAction(new Func<ParseResult, int>(context.fp));
+        context.Commands.GetRunCommand().SetAction(context.OnRun);
         // Actions must be wired before Parse and Invoke, because a command without an action does
         // nothing when invoked.
-        context.Commands.GetFirstSubcommand().SetAction(new Func<ParseResult, int>(context.fq));
-        context.Commands.GetThirdSubcommand().SetAction(new Func<ParseResult, int>(context.fr));
-        context.Commands.GetSecondSubcommand().SetAction(new Func<ParseResult, int>(context.fs));
+        context.Commands.GetSetCommand().SetAction(context.OnSet);
+        context.Commands.GetVerifyCommand().SetAction(context.OnVerify);
+        context.Commands.GetListCommand().SetAction(context.OnList);
         context.Commands.GetPreviewCommand().SetAction(
-            ActionCache.ExitAction ?? (ActionCache.ExitAction = new Action<ParseResult>(ActionCache.Instance.fj)));
+            ActionCache.PreviewAction ??= ActionCache.Instance.OnPreview);
         context.Commands.GetStatusDetailCommand().SetAction(
-            ActionCache.HelpAction ?? (ActionCache.HelpAction = new Action<ParseResult>(ActionCache.Instance.fk)));
+            ActionCache.StatusDetailAction ??= ActionCache.Instance.OnStatusDetail);
 
         // Parsing happens once, here, so that the banner decision and the final invoke both see
         // the same ParseResult and its errors.
@@ -65,7 +65,7 @@ internal static partial class Program
         {
             // The predicate instance is created on first use and cached in a static field, so
             // repeated calls reuse one delegate.
-            if (args.Any(ActionCache.IsArgumentPredicate ?? (ActionCache.IsArgumentPredicate = new Func<string, bool>(ActionCache.Instance.fj))))
+            if (args.Any(ActionCache.IsHelpArgumentPredicate ??= ActionCache.Instance.IsHelpArgument))
             {
                 PrintVersionAndCopyright();
             }
@@ -178,7 +178,7 @@ internal static partial class Program
                             // otherwise.
                             operation.SetRunSchemaSync(!pr.GetValue(cmds.GetConfirmOption()));
                             operation.SetRunDataSync(true);
-                            operation.SetPageSize(pr.GetValue(cmds.GetThreadCountOption()));
+                            operation.SetPageSize(pr.GetValue(cmds.GetPageSizeOption()));
 
                             results = operation.Run();
 
@@ -266,7 +266,7 @@ internal static partial class Program
     /// </summary>
     static int SetCommand(ParseResult pr, SyncCli cmds, string configDir)
     {
-        var cxn = pr.GetValue(cmds.GetDataFolderOption())!;
+        var cxn = pr.GetValue(cmds.GetConnectionNameOption())!;
         var source = pr.GetValue(cmds.GetSourceOption());
         var dest = pr.GetValue(cmds.GetTargetOption());
 
@@ -440,7 +440,7 @@ internal static partial class Program
         var sourceData = new SchemaDataReaderProvider();
         // The profile is handed to the source provider before its default schema is read below as
         // the map.
-        sourceData.bb(profile);
+        sourceData.SetSchemaName(profile);
         var destData = new DbSchemaDataSourceReader(
             securityService, connectionString, profile, name) { OutputSqlTrace = false, DoNotExecute = false, EnableDelete = true };
 
@@ -465,18 +465,18 @@ internal static partial class Program
         /// per process.
         /// </summary>
         public static readonly ActionCache Instance = new ActionCache();
-        public static Action<ParseResult>? ExitAction;
-        public static Action<ParseResult>? HelpAction;
-        public static Func<string, bool>? IsArgumentPredicate;
+        public static Action<ParseResult>? PreviewAction;
+        public static Action<ParseResult>? StatusDetailAction;
+        public static Func<string, bool>? IsHelpArgumentPredicate;
 
-        internal void fj(ParseResult pr) => CheckExpiry();
+        internal void OnPreview(ParseResult pr) => CheckExpiry();
 
-        internal void fk(ParseResult pr) => PrintVersionAndCopyright();
+        internal void OnStatusDetail(ParseResult pr) => PrintVersionAndCopyright();
 
         /// <summary>
         /// True for the arguments that ask for help, so the banner heads the help text.
         /// </summary>
-        internal bool fj(string arg) => arg is "-h" or "--help" or "-?";
+        internal bool IsHelpArgument(string arg) => arg is "-h" or "--help" or "-?";
     }
 
     private sealed partial class ProgramContext
@@ -486,13 +486,13 @@ internal static partial class Program
         public ConsoleDataSourceLog Logger = null!;
         public string ConfigFolder = null!;
 
-        internal int fp(ParseResult pr) => DoSynchronisation(pr, SecurityService, Commands, Logger, ConfigFolder);
+        internal int OnRun(ParseResult pr) => DoSynchronisation(pr, SecurityService, Commands, Logger, ConfigFolder);
 
-        internal int fq(ParseResult pr) => SetCommand(pr, Commands, ConfigFolder);
+        internal int OnSet(ParseResult pr) => SetCommand(pr, Commands, ConfigFolder);
 
-        internal int fr(ParseResult pr) => VerifyCommand(pr, SecurityService, Commands, ConfigFolder);
+        internal int OnVerify(ParseResult pr) => VerifyCommand(pr, SecurityService, Commands, ConfigFolder);
 
-        internal int fs(ParseResult pr) => ListCommand(ConfigFolder);
+        internal int OnList(ParseResult pr) => ListCommand(ConfigFolder);
     }
 }
 
@@ -604,7 +604,7 @@ public sealed partial class StaticDataReaderProvider : DataReaderProviderBase
             var rowBuilder = new RowBuilder();
             rowBuilder.owner = this;
             rowBuilder.rowName = name;
-            table.Rows.AddWithIdentifier(outputMapping, columns, new Func<DataSchemaItem, string, object>(rowBuilder.hb));
+            table.Rows.AddWithIdentifier(outputMapping, columns, rowBuilder.GetValue);
         }
         
         return table;
@@ -627,7 +627,7 @@ public sealed partial class StaticDataReaderProvider : DataReaderProviderBase
         public string rowName = null!;
         public StaticDataReaderProvider owner = null!;
 
-        internal object hb(DataSchemaItem item, string columnName) => item.ColumnName switch
+        internal object GetValue(DataSchemaItem item, string columnName) => item.ColumnName switch
         {
             "SqlCxnString" => owner.fileName,
             "Name" => rowName,

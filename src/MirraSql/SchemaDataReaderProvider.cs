@@ -144,7 +144,7 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
     /// <summary>
     /// Sets the schema the rows describe.
     /// </summary>
-    public void bb(string profile) => _source = profile;
+    public void SetSchemaName(string profile) => _source = profile;
 
     string GetRowId() => _source;
 

@@ -6,13 +6,13 @@ using System.IO;
 public sealed partial class SyncCli
 {
     private readonly RootCommand rootCommand;
-    private Command configCommand = null!;
+    private Command runCommand = null!;
     private Command syncCommand = null!;
     private Command previewCommand = null!;
-    private Command groupCommand = null!;
-    private Command firstSubcommand = null!;
-    private Command secondSubcommand = null!;
-    private Command thirdSubcommand = null!;
+    private Command connectionCommand = null!;
+    private Command setCommand = null!;
+    private Command listCommand = null!;
+    private Command verifyCommand = null!;
     private Command statusCommand = null!;
     private Command statusDetailCommand = null!;
 
@@ -20,10 +20,10 @@ public sealed partial class SyncCli
     private Option<string> profileOption = null!;
     private Option<bool> confirmOption = null!;
     private Option<bool> verboseOption = null!;
-    private Option<int> threadCountOption = null!;
+    private Option<int> pageSizeOption = null!;
     private Option<FileInfo> logFileOption = null!;
     private Option<string> nameOption = null!;
-    private Option<string> dataFolderOption = null!;
+    private Option<string> connectionNameOption = null!;
     private Option<string> sourceOption = null!;
     private Option<string> targetOption = null!;
     private Option<string> connectionOption = null!;
@@ -35,22 +35,22 @@ public sealed partial class SyncCli
     public SyncCli()
     {
         rootCommand = new RootCommand(StringResolver.ca(-557728833));
-        SetConfigCommand(ej());
+        SetRunCommand(CreateRunCommand());
         SetSyncCommand(CreateSyncCommand());
-        SetGroupCommand(CreateGroupCommand());
+        SetConnectionCommand(CreateConnectionCommand());
         SetStatusCommand(CreateStatusCommand());
         // The order of these adds sets the order subcommands appear in the help output.
-        GetRootCommand().Subcommands.Add(GetConfigCommand());
-        GetRootCommand().Subcommands.Add(GetGroupCommand());
+        GetRootCommand().Subcommands.Add(GetRunCommand());
+        GetRootCommand().Subcommands.Add(GetConnectionCommand());
         GetRootCommand().Subcommands.Add(GetSyncCommand());
         GetRootCommand().Subcommands.Add(GetStatusCommand());
     }
 
     public RootCommand GetRootCommand() => rootCommand;
 
-    public Command GetConfigCommand() => configCommand;
+    public Command GetRunCommand() => runCommand;
 
-    private void SetConfigCommand(Command command) => configCommand = command;
+    private void SetRunCommand(Command command) => runCommand = command;
 
     public Command GetSyncCommand() => syncCommand;
 
@@ -60,21 +60,21 @@ public sealed partial class SyncCli
 
     private void SetPreviewCommand(Command command) => previewCommand = command;
 
-    public Command GetGroupCommand() => groupCommand;
+    public Command GetConnectionCommand() => connectionCommand;
 
-    private void SetGroupCommand(Command command) => groupCommand = command;
+    private void SetConnectionCommand(Command command) => connectionCommand = command;
 
-    public Command GetFirstSubcommand() => firstSubcommand;
+    public Command GetSetCommand() => setCommand;
 
-    private void SetFirstSubcommand(Command command) => firstSubcommand = command;
+    private void SetSetCommand(Command command) => setCommand = command;
 
-    public Command GetSecondSubcommand() => secondSubcommand;
+    public Command GetListCommand() => listCommand;
 
-    private void SetSecondSubcommand(Command command) => secondSubcommand = command;
+    private void SetListCommand(Command command) => listCommand = command;
 
-    public Command GetThirdSubcommand() => thirdSubcommand;
+    public Command GetVerifyCommand() => verifyCommand;
 
-    private void SetThirdSubcommand(Command command) => thirdSubcommand = command;
+    private void SetVerifyCommand(Command command) => verifyCommand = command;
 
     public Command GetStatusCommand() => statusCommand;
 
@@ -100,9 +100,9 @@ public sealed partial class SyncCli
 
     private void SetVerboseOption(Option<bool> option) => verboseOption = option;
 
-    public Option<int> GetThreadCountOption() => threadCountOption;
+    public Option<int> GetPageSizeOption() => pageSizeOption;
 
-    private void SetThreadCountOption(Option<int> option) => threadCountOption = option;
+    private void SetPageSizeOption(Option<int> option) => pageSizeOption = option;
 
     public Option<FileInfo> GetLogFileOption() => logFileOption;
 
@@ -112,9 +112,9 @@ public sealed partial class SyncCli
 
     private void SetNameOption(Option<string> option) => nameOption = option;
 
-    public Option<string> GetDataFolderOption() => dataFolderOption;
+    public Option<string> GetConnectionNameOption() => connectionNameOption;
 
-    private void SetDataFolderOption(Option<string> option) => dataFolderOption = option;
+    private void SetConnectionNameOption(Option<string> option) => connectionNameOption = option;
 
     public Option<string> GetSourceOption() => sourceOption;
 
@@ -152,44 +152,44 @@ public sealed partial class SyncCli
             null, null, new[] { GetPreviewCommand() });
     }
 
-    Command CreateGroupCommand()
+    Command CreateConnectionCommand()
     {
         // Each subcommand is stored before building the group so the Get calls in the array below
         // return non-null commands.
-        SetSecondSubcommand(Command("list", "List saved named connections and their source/dest connections", null, null, null));
-        SetFirstSubcommand(em());
-        SetThirdSubcommand(en());
+        SetListCommand(Command("list", "List saved named connections and their source/dest connections", null, null, null));
+        SetSetCommand(CreateSetCommand());
+        SetVerifyCommand(CreateVerifyCommand());
 
         return Command(StringResolver.ca(-557729764), StringResolver.ca(-557729783),
-            null, null, new[] { GetFirstSubcommand(), GetSecondSubcommand(), GetThirdSubcommand() });
+            null, null, new[] { GetSetCommand(), GetListCommand(), GetVerifyCommand() });
     }
 
-    Command ej()
+    Command CreateRunCommand()
     {
         SetTablesArgument(new Argument<string[]>("tables") { Arity = ArgumentArity.OneOrMore, Description = "The tables to synchronise" });
         SetNameOption(Option<string>("--name", "-n", "The saved connection to use"));
         SetProfileOption(Option<string>("--profile", "-p", "The SQL schema to write into", () => "dbo"));
         SetConfirmOption(Option<bool>("--yes", "-y", "Answer yes: skip the schema step"));
         SetVerboseOption(Option<bool>("--verbose", "-v", "Read only the rows changed since the last run"));
-        SetThreadCountOption(Option<int>("--batch", "-b", "The page size", () => 100000));
+        SetPageSizeOption(Option<int>("--batch", "-b", "The page size", () => 100000));
         SetLogFileOption(Option<FileInfo>("--log", "-l", "The log file", () => new FileInfo("mirrasql.log")));
 
         return Command("run", "Synchronise tables from a saved connection",
-            new Option[] { GetNameOption(), GetProfileOption(), GetConfirmOption(), GetVerboseOption(), GetThreadCountOption(), GetLogFileOption() },
+            new Option[] { GetNameOption(), GetProfileOption(), GetConfirmOption(), GetVerboseOption(), GetPageSizeOption(), GetLogFileOption() },
             new Argument[] { GetTablesArgument() });
     }
 
-    Command em()
+    Command CreateSetCommand()
     {
-        SetDataFolderOption(Option<string>("--name", "-n", "The connection's name"));
+        SetConnectionNameOption(Option<string>("--name", "-n", "The connection's name"));
         SetSourceOption(Option<string>("--source", "-s", "The source connection string"));
         SetTargetOption(Option<string>("--dest", "-d", "The destination connection string"));
 
         return Command("set", "Save a named connection's source and destination",
-            new Option[] { GetDataFolderOption(), GetSourceOption(), GetTargetOption() });
+            new Option[] { GetConnectionNameOption(), GetSourceOption(), GetTargetOption() });
     }
 
-    Command en()
+    Command CreateVerifyCommand()
     {
         SetConnectionOption(Option<string>("--name", "-n", "The connection's name"));
 
