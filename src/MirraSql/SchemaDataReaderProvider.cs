@@ -6,7 +6,7 @@ using System;
 /// </summary>
 public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
 {
-    private string _source = "dbo";
+    private string _schemaName = "dbo";
 
     /// <summary>
     /// The table the rows describe: the one VerifyConnections binds the destination reader to.
@@ -17,7 +17,7 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
     {
         internal const string RowId = "RowId";
         internal const string ProjectName = "ProjectName";
-        internal const string Title = "TableName";
+        internal const string TableName = "TableName";
         internal const string OnInsert = "OnInsert";
         internal const string OnUpdate = "OnUpdate";
         internal const string OnDelete = "OnDelete";
@@ -28,21 +28,21 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
         internal const string Created = "Created";
         internal const string Modified = "Modified";
 
-        internal const string Id = "Schema";
+        internal const string Schema = "Schema";
         internal const string ObjectType = "ObjectType";
-        internal const string PresetKey = "Name";
-        internal const string LookupType = "DataType";
+        internal const string Name = "Name";
+        internal const string DataType = "DataType";
         internal const string Length = "Length";
         internal const string Precision = "Precision";
         internal const string Scale = "Scale";
-        internal const string Skip = "NotNull";
-        internal const string DefaultValue = "ColumnDefault";
-        internal const string HasChanges = "IsIdentity";
-        internal const string Tracked = "IsPrimaryKey";
-        internal const string AllowUpdate = "IsClustered";
-        internal const string System = "IsUnique";
-        internal const string SchemaText = "Include";
-        internal const string KeyFields = "Columns";
+        internal const string NotNull = "NotNull";
+        internal const string ColumnDefault = "ColumnDefault";
+        internal const string IsIdentity = "IsIdentity";
+        internal const string IsPrimaryKey = "IsPrimaryKey";
+        internal const string IsClustered = "IsClustered";
+        internal const string IsUnique = "IsUnique";
+        internal const string Include = "Include";
+        internal const string Columns = "Columns";
     }
 
     enum ColumnType
@@ -75,7 +75,7 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
         // These overloads take no type argument, so the column type is set by the AddColumn
         // overload, with the number as the length (-1 for the Exception column).
         table.Rows.Add(AddColumn(table, ColumnName.ProjectName, 50, false, true, false));
-        table.Rows.Add(AddColumn(table, ColumnName.Title, 250, false, true, false));
+        table.Rows.Add(AddColumn(table, ColumnName.TableName, 250, false, true, false));
         table.Rows.Add(AddColumn(table, ColumnName.OnInsert, typeof(int), -1, false, false, false));
         table.Rows.Add(AddColumn(table, ColumnName.OnUpdate, typeof(int), -1, false, false, false));
         table.Rows.Add(AddColumn(table, ColumnName.OnDelete, typeof(int), -1, false, false, false));
@@ -92,50 +92,50 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
         // Key names come from the first six characters of a hash of the key's column text, so they
         // are the same on every run and on every server.
         string primaryKeyName = "PK_" + hash.GetHashAsString(ColumnName.RowId).Substring(0, 6);
-        // Primary-key row on RowId, tracked and updatable.
+        // Primary-key row on RowId, clustered.
         row1 = table.NewRow();
-        row1[ColumnName.Id] = GetRowId();
+        row1[ColumnName.Schema] = GetSchemaName();
         row1[ColumnName.ObjectType] = "TABLE_CONSTRAINT";
-        row1[ColumnName.Title] = TableName;
-        row1[ColumnName.PresetKey] = primaryKeyName;
-        row1[ColumnName.LookupType] = null;
+        row1[ColumnName.TableName] = TableName;
+        row1[ColumnName.Name] = primaryKeyName;
+        row1[ColumnName.DataType] = null;
         row1[ColumnName.Length] = 0;
         row1[ColumnName.Precision] = 0;
         row1[ColumnName.Scale] = 0;
-        row1[ColumnName.Skip] = false;
-        row1[ColumnName.DefaultValue] = null;
-        row1[ColumnName.HasChanges] = false;
-        row1[ColumnName.Tracked] = true;
-        row1[ColumnName.AllowUpdate] = true;
-        row1[ColumnName.System] = true;
-        row1[ColumnName.SchemaText] = null;
-        // KeyFields holds an array, matching the string[] type declared for it in the default
+        row1[ColumnName.NotNull] = false;
+        row1[ColumnName.ColumnDefault] = null;
+        row1[ColumnName.IsIdentity] = false;
+        row1[ColumnName.IsPrimaryKey] = true;
+        row1[ColumnName.IsClustered] = true;
+        row1[ColumnName.IsUnique] = true;
+        row1[ColumnName.Include] = null;
+        // Columns holds an array, matching the string[] type declared for it in the default
         // schema.
-        row1[ColumnName.KeyFields] = new[] { ColumnName.RowId };
+        row1[ColumnName.Columns] = new[] { ColumnName.RowId };
         table.Rows.Add(row1);
 
-        // The hash input here is the two index columns joined, ProjectName then Title, in the same
-        // order as KeyFields below.
+        // The hash input here is fixed text naming the two index columns, ProjectName then Title,
+        // in the same order as Columns below.
         string indexName = "IX_" + hash.GetHashAsString("ProjectNameTitle").Substring(0, 6);
-        // Index row on ProjectName and Title; unlike the primary key it is neither tracked nor
-        // updatable.
+        // Index row on ProjectName and TableName; unlike the primary key it is neither the primary
+        // key nor clustered.
         row2 = table.NewRow();
-        row2[ColumnName.Id] = GetRowId();
+        row2[ColumnName.Schema] = GetSchemaName();
         row2[ColumnName.ObjectType] = "TABLE_CONSTRAINT";
-        row2[ColumnName.Title] = TableName;
-        row2[ColumnName.PresetKey] = indexName;
-        row2[ColumnName.LookupType] = null;
+        row2[ColumnName.TableName] = TableName;
+        row2[ColumnName.Name] = indexName;
+        row2[ColumnName.DataType] = null;
         row2[ColumnName.Length] = 0;
         row2[ColumnName.Precision] = 0;
         row2[ColumnName.Scale] = 0;
-        row2[ColumnName.Skip] = false;
-        row2[ColumnName.DefaultValue] = null;
-        row2[ColumnName.HasChanges] = false;
-        row2[ColumnName.Tracked] = false;
-        row2[ColumnName.AllowUpdate] = false;
-        row2[ColumnName.System] = true;
-        row2[ColumnName.SchemaText] = null;
-        row2[ColumnName.KeyFields] = new[] { ColumnName.ProjectName, ColumnName.Title };
+        row2[ColumnName.NotNull] = false;
+        row2[ColumnName.ColumnDefault] = null;
+        row2[ColumnName.IsIdentity] = false;
+        row2[ColumnName.IsPrimaryKey] = false;
+        row2[ColumnName.IsClustered] = false;
+        row2[ColumnName.IsUnique] = true;
+        row2[ColumnName.Include] = null;
+        row2[ColumnName.Columns] = new[] { ColumnName.ProjectName, ColumnName.TableName };
         table.Rows.Add(row2);
 
         return table;
@@ -144,9 +144,9 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
     /// <summary>
     /// Sets the schema the rows describe.
     /// </summary>
-    public void SetSchemaName(string profile) => _source = profile;
+    public void SetSchemaName(string profile) => _schemaName = profile;
 
-    string GetRowId() => _source;
+    string GetSchemaName() => _schemaName;
 
     DataTableStoreRow AddColumn(DataTableStore table, string name, int length, bool allowNull, bool unique, bool primaryKey)
         => AddColumn(table, name, typeof(string), length, allowNull, unique, primaryKey);
@@ -157,22 +157,22 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
     DataTableStoreRow AddColumn(DataTableStore table, string name, Type type, int length, bool allowNull, bool unique, bool primaryKey)
     {
         var row = table.NewRow();
-        row[ColumnName.Id] = GetRowId();
+        row[ColumnName.Schema] = GetSchemaName();
         row[ColumnName.ObjectType] = "TABLE_COLUMN";
-        row[ColumnName.Title] = TableName;
-        row[ColumnName.PresetKey] = name;
-        row[ColumnName.LookupType] = ToColumnType(type, length).ToString();
+        row[ColumnName.TableName] = TableName;
+        row[ColumnName.Name] = name;
+        row[ColumnName.DataType] = ToColumnType(type, length).ToString();
         row[ColumnName.Length] = length;
         row[ColumnName.Precision] = 0;
         row[ColumnName.Scale] = 0;
-        row[ColumnName.Skip] = !allowNull;
-        row[ColumnName.DefaultValue] = "None";
-        row[ColumnName.HasChanges] = false;
-        row[ColumnName.Tracked] = primaryKey;
-        row[ColumnName.AllowUpdate] = primaryKey;
-        row[ColumnName.System] = unique;
-        row[ColumnName.SchemaText] = null;
-        row[ColumnName.KeyFields] = null;
+        row[ColumnName.NotNull] = !allowNull;
+        row[ColumnName.ColumnDefault] = "None";
+        row[ColumnName.IsIdentity] = false;
+        row[ColumnName.IsPrimaryKey] = primaryKey;
+        row[ColumnName.IsClustered] = primaryKey;
+        row[ColumnName.IsUnique] = unique;
+        row[ColumnName.Include] = null;
+        row[ColumnName.Columns] = null;
         return row;
     }
 
@@ -185,28 +185,28 @@ public sealed partial class SchemaDataReaderProvider : DataReaderProviderBase
     }
 
     /// <summary>
-    /// The order and types here must match the keys written by GetDataTable; Id is the only entry
+    /// The order and types here must match the keys written by GetDataTable; Schema is the only entry
     /// whose fifth flag is false.
     /// </summary>
     public override DataSchema GetDefaultDataSchema()
     {
         var schema = new DataSchema();
-        schema.Map.Add(new DataSchemaItem(ColumnName.Id, typeof(string), true, false, false, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.Schema, typeof(string), true, false, false, -1));
         schema.Map.Add(new DataSchemaItem(ColumnName.ObjectType, typeof(string), true, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.Title, typeof(string), true, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.PresetKey, typeof(string), true, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.LookupType, typeof(string), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.TableName, typeof(string), true, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.Name, typeof(string), true, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.DataType, typeof(string), false, false, true, -1));
         schema.Map.Add(new DataSchemaItem(ColumnName.Length, typeof(int), false, false, true, -1));
         schema.Map.Add(new DataSchemaItem(ColumnName.Precision, typeof(int), false, false, true, -1));
         schema.Map.Add(new DataSchemaItem(ColumnName.Scale, typeof(int), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.Skip, typeof(bool), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.DefaultValue, typeof(string), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.HasChanges, typeof(bool), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.Tracked, typeof(bool), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.AllowUpdate, typeof(bool), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.System, typeof(bool), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.SchemaText, typeof(string[]), false, false, true, -1));
-        schema.Map.Add(new DataSchemaItem(ColumnName.KeyFields, typeof(string[]), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.NotNull, typeof(bool), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.ColumnDefault, typeof(string), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.IsIdentity, typeof(bool), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.IsPrimaryKey, typeof(bool), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.IsClustered, typeof(bool), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.IsUnique, typeof(bool), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.Include, typeof(string[]), false, false, true, -1));
+        schema.Map.Add(new DataSchemaItem(ColumnName.Columns, typeof(string[]), false, false, true, -1));
         return schema;
     }
 }
