@@ -13,37 +13,37 @@ public sealed class DatabaseSyncJob
     private readonly IDataSourceLog _log;
     private readonly string _sourceConnectionString;
     private readonly string _destConnectionString;
-    private readonly string _projectName;
-    private string _tableName = "dbo";
+    private readonly string _tableName;
+    private string _schemaName = "dbo";
     private bool _runSchemaSync = true;
     private bool _runDataSync = true;
 
     public DatabaseSyncJob(IDataSourceSecurityService securityService, IDataSourceLog log,
-        string sourceConnectionString, string destConnectionString, string tableName, string projectName)
+        string sourceConnectionString, string destConnectionString, string schemaName, string tableName)
     {
         _securityService = securityService ?? throw new ArgumentNullException(nameof(securityService));
         _log = log ?? throw new ArgumentNullException(nameof(log));
         _sourceConnectionString = sourceConnectionString ?? throw new ArgumentNullException(nameof(sourceConnectionString));
         _destConnectionString = destConnectionString ?? throw new ArgumentNullException(nameof(destConnectionString));
-        // A null table name keeps the current value, "dbo", so the setter never receives null from
+        // A null schema name keeps the current value, "dbo", so the setter never receives null from
         // here.
-        SetTableName(tableName ?? GetTableName());
-        _projectName = projectName ?? throw new ArgumentNullException(nameof(projectName));
+        SetSchemaName(schemaName ?? GetSchemaName());
+        _tableName = tableName ?? throw new ArgumentNullException(nameof(tableName));
+    }
+
+    public string GetSchemaName()
+    {
+        return _schemaName;
+    }
+
+    public void SetSchemaName(string value)
+    {
+        _schemaName = value;
     }
 
     public string GetTableName()
     {
         return _tableName;
-    }
-
-    public void SetTableName(string value)
-    {
-        _tableName = value;
-    }
-
-    public string GetProjectName()
-    {
-        return _projectName;
     }
 
     public bool ShouldRunSchemaSync()
@@ -70,11 +70,11 @@ public sealed class DatabaseSyncJob
     {
         // When the source has no matching table, neither step runs and the result reports failure.
         var schemaResult = new SynchronisationOperationResult { CompletedSuccessfully = false };
-        if (HasSourceTable(_securityService, _log, _sourceConnectionString, GetTableName(), GetProjectName()))
+        if (HasSourceTable(_securityService, _log, _sourceConnectionString, GetSchemaName(), GetTableName()))
         {
             if (ShouldRunSchemaSync())
             {
-                schemaResult = SyncSource(_securityService, _log, _sourceConnectionString, _destConnectionString, GetTableName(), GetProjectName());
+                schemaResult = SyncSource(_securityService, _log, _sourceConnectionString, _destConnectionString, GetSchemaName(), GetTableName());
                 // A failed schema step stops the run, so data is never copied into a schema that
                 // did not update.
                 if (!schemaResult.CompletedSuccessfully)
@@ -85,7 +85,7 @@ public sealed class DatabaseSyncJob
 
             if (ShouldRunDataSync())
             {
-                return SyncData(_securityService, _log, _sourceConnectionString, _destConnectionString, GetTableName(), GetProjectName());
+                return SyncData(_securityService, _log, _sourceConnectionString, _destConnectionString, GetSchemaName(), GetTableName());
             }
         }
 
@@ -95,18 +95,18 @@ public sealed class DatabaseSyncJob
     }
 
     private static bool HasSourceTable(IDataSourceSecurityService securityService, IDataSourceLog log,
-        string sourceConnectionString, string tableName, string projectName)
+        string sourceConnectionString, string schemaName, string tableName)
     {
-        return SqlDataSourceReader.GetTableCount(sourceConnectionString, tableName, projectName) > 0;
+        return SqlDataSourceReader.GetTableCount(sourceConnectionString, schemaName, tableName) > 0;
     }
 
     private static SynchronisationOperationResult SyncData(IDataSourceSecurityService securityService, IDataSourceLog log,
-        string sourceConnectionString, string destConnectionString, string tableName, string projectName)
+        string sourceConnectionString, string destConnectionString, string schemaName, string tableName)
     {
-        var source = new SqlDataSourceReader(securityService, sourceConnectionString, tableName, projectName);
+        var source = new SqlDataSourceReader(securityService, sourceConnectionString, schemaName, tableName);
         // Deletes are allowed only on the destination, so rows missing from the source are removed
         // there.
-        var dest = new SqlDataSourceReader(securityService, destConnectionString, tableName, projectName) { EnableDelete = true };
+        var dest = new SqlDataSourceReader(securityService, destConnectionString, schemaName, tableName) { EnableDelete = true };
 
         var project = new SynchronisationProject()
         {
@@ -119,12 +119,12 @@ public sealed class DatabaseSyncJob
     }
 
     private static SynchronisationOperationResult SyncSource(IDataSourceSecurityService securityService, IDataSourceLog log,
-        string sourceConnectionString, string destConnectionString, string tableName, string projectName)
+        string sourceConnectionString, string destConnectionString, string schemaName, string tableName)
     {
-        var source = new DbSchemaDataSourceReader(securityService, sourceConnectionString, tableName, projectName);
+        var source = new DbSchemaDataSourceReader(securityService, sourceConnectionString, schemaName, tableName);
         // Changes are executed against the destination, not only traced, and objects missing from
         // the source may be dropped.
-        var dest = new DbSchemaDataSourceReader(securityService, destConnectionString, tableName, projectName) { OutputSqlTrace = false, DoNotExecute = false, EnableDelete = true };
+        var dest = new DbSchemaDataSourceReader(securityService, destConnectionString, schemaName, tableName) { OutputSqlTrace = false, DoNotExecute = false, EnableDelete = true };
 
         // Create a new Sync Project
         var project = new SynchronisationProject()

@@ -18,33 +18,33 @@ public sealed class DataverseSyncJob
 	private readonly IDataSynchronizationStatus _syncStatus;
 	private readonly string _dataverseUrl;
 	private readonly string _sqlConnectionString;
-	private readonly string _projectName;
+	private readonly string _tableName;
 	private bool _versioned;
-	private string _tableName = "dbo";
+	private string _schemaName = "dbo";
 	private bool _runSchemaSync = true;
 	private bool _runDataSync = true;
 	private int _pageSize = 5000;
 
 	public DataverseSyncJob(IDataSourceSecurityService securityService, IDataSourceLog log,
 		IDataSynchronizationStatus syncStatus,
-		string dataverseUrl, string sqlConnectionString, string tableName, string projectName, bool versioned)
+		string dataverseUrl, string sqlConnectionString, string schemaName, string tableName, bool versioned)
 	{
 		_securityService = securityService ?? throw new ArgumentNullException(nameof(securityService));
 		_log = log ?? throw new ArgumentNullException(nameof(log));
 		_syncStatus = syncStatus ?? throw new ArgumentNullException(nameof(syncStatus));
 		_dataverseUrl = dataverseUrl ?? throw new ArgumentNullException(nameof(dataverseUrl));
 		_sqlConnectionString = sqlConnectionString ?? throw new ArgumentNullException(nameof(sqlConnectionString));
-		// A null table name keeps the current value, "dbo".
-		SetTableName(tableName ?? GetTableName());
-		_projectName = projectName ?? throw new ArgumentNullException(nameof(projectName));
+		// A null schema name keeps the current value, "dbo".
+		SetSchemaName(schemaName ?? GetSchemaName());
+		_tableName = tableName ?? throw new ArgumentNullException(nameof(tableName));
 		SetVersioned(versioned);
 	}
 
+	public string GetSchemaName() => _schemaName;
+
+	public void SetSchemaName(string value) => _schemaName = value;
+
 	public string GetTableName() => _tableName;
-
-	public void SetTableName(string value) => _tableName = value;
-
-	public string GetProjectName() => _projectName;
 
 	public bool ShouldRunSchemaSync() => _runSchemaSync;
 
@@ -67,7 +67,7 @@ public sealed class DataverseSyncJob
 		// An unchanged versioned source skips both schema and data steps and returns a successful
 		// result with nothing counted.
 		var schemaResult = new SynchronisationOperationResult { CompletedSuccessfully = false };
-		if (HasNewVersion(_dataverseUrl, _sqlConnectionString, GetTableName(), GetProjectName()))
+		if (HasNewVersion(_dataverseUrl, _sqlConnectionString, GetSchemaName(), GetTableName()))
 		{
 			if (ShouldRunSchemaSync())
 			{
@@ -85,7 +85,7 @@ public sealed class DataverseSyncJob
 		}
 		else if (IsVersioned())
 		{
-			_log.LogEvent(LogSeverity.Info, GetProjectName(), "No new changes since the last synchronisation.");
+			_log.LogEvent(LogSeverity.Info, GetTableName(), "No new changes since the last synchronisation.");
 			schemaResult.CompletedSuccessfully = true;
 		}
 
@@ -93,9 +93,9 @@ public sealed class DataverseSyncJob
 		return schemaResult;
 	}
 
-	private bool HasNewVersion(string dataverseUrl, string sqlConnectionString, string tableName, string projectName)
+	private bool HasNewVersion(string dataverseUrl, string sqlConnectionString, string schemaName, string tableName)
 	{
-		long sourceVersion = DataverseDataSourceReader.GetLastVersionNumber(dataverseUrl, projectName);
+		long sourceVersion = DataverseDataSourceReader.GetLastVersionNumber(dataverseUrl, tableName);
 		long storedVersion = GetStoredVersion(sqlConnectionString);
 		// A source version of zero or less means no run at all, even when versioning is off.
 		if (sourceVersion > 0L)
@@ -119,20 +119,20 @@ public sealed class DataverseSyncJob
 	private SynchronisationOperationResult SyncData(IDataSourceSecurityService securityService, IDataSourceLog log,
 		IDataSynchronizationStatus syncStatus, string dataverseUrl, string sqlConnectionString)
 	{
-		var source = new DataverseDataSourceReader(securityService, dataverseUrl, GetProjectName())
+		var source = new DataverseDataSourceReader(securityService, dataverseUrl, GetTableName())
 		{
 			PageSize = GetPageSize(),
 			VersionNumber = IsVersioned() ? GetStoredVersion(sqlConnectionString) : 0L
 		};
 
-		var dest = new SqlDataSourceReader(securityService, sqlConnectionString, GetTableName(), GetProjectName())
+		var dest = new SqlDataSourceReader(securityService, sqlConnectionString, GetSchemaName(), GetTableName())
 		{
 			EnableDelete = false
 		};
 
 		var project = new SynchronisationProject
 		{
-			ProjectName = GetProjectName(),
+			ProjectName = GetTableName(),
 			SourceData = source,
 			DestData = dest,
 			Map = dest.GetDefaultDataSchema().ToAutoMap(source.GetDefaultDataSchema()),
@@ -160,15 +160,15 @@ public sealed class DataverseSyncJob
 	{
 		// A null scalar, meaning no tracking row, becomes 0.
 		return Convert.ToInt64(SqlDataSourceReader.ExecuteScalar(sqlConnectionString,
-			"SELECT [Version] FROM " + QuoteName(GetTableName()) + ".[SyncVersion] WHERE [SchemaName] = @p0 AND [TableName] = @p1",
-			new object[] { GetTableName(), GetProjectName() }) ?? 0);
+			"SELECT [Version] FROM " + QuoteName(GetSchemaName()) + ".[SyncVersion] WHERE [SchemaName] = @p0 AND [TableName] = @p1",
+			new object[] { GetSchemaName(), GetTableName() }) ?? 0);
 	}
 
 	private void UpdateTrackingRow(string sqlConnectionString, SynchronisationOperationResult result, DataverseDataSourceReader source)
 	{
 		SqlDataSourceReader.ExecuteNonQuery(sqlConnectionString,
-			"UPDATE " + QuoteName(GetTableName()) + ".[SyncVersion] SET [RowCount] = @p0, [Added] = @p1, [Updated] = @p2, [Deleted] = @p3, [Version] = @p4 WHERE [SchemaName] = @p5 AND [TableName] = @p6",
-			new object[] { result.SourceRowCount, result.AddCount, result.UpdateCount, result.DeleteCount, source.MaxOfVersionNumber, GetTableName(), GetProjectName() });
+			"UPDATE " + QuoteName(GetSchemaName()) + ".[SyncVersion] SET [RowCount] = @p0, [Added] = @p1, [Updated] = @p2, [Deleted] = @p3, [Version] = @p4 WHERE [SchemaName] = @p5 AND [TableName] = @p6",
+			new object[] { result.SourceRowCount, result.AddCount, result.UpdateCount, result.DeleteCount, source.MaxOfVersionNumber, GetSchemaName(), GetTableName() });
 	}
 
 	private void EnsureTrackingRow(string sqlConnectionString)
@@ -176,10 +176,10 @@ public sealed class DataverseSyncJob
 		var sql = new StringBuilder();
 		// The insert runs only when no row exists, so the call can be repeated; the new row starts
 		// at version 0.
-		sql.AppendLine("IF NOT EXISTS (SELECT 1 FROM " + QuoteName(GetTableName()) + ".[SyncVersion] WHERE [SchemaName] = @p0 AND [TableName] = @p1)");
-		sql.AppendLine("INSERT INTO " + QuoteName(GetTableName()) + ".[SyncVersion] ([SchemaName], [TableName], [Version])");
+		sql.AppendLine("IF NOT EXISTS (SELECT 1 FROM " + QuoteName(GetSchemaName()) + ".[SyncVersion] WHERE [SchemaName] = @p0 AND [TableName] = @p1)");
+		sql.AppendLine("INSERT INTO " + QuoteName(GetSchemaName()) + ".[SyncVersion] ([SchemaName], [TableName], [Version])");
 		sql.AppendLine("VALUES (@p0, @p1, 0)");
-		SqlDataSourceReader.ExecuteNonQuery(sqlConnectionString, sql.ToString(), new object[] { GetTableName(), GetProjectName() });
+		SqlDataSourceReader.ExecuteNonQuery(sqlConnectionString, sql.ToString(), new object[] { GetSchemaName(), GetTableName() });
 	}
 
 	private static string QuoteName(string name)
@@ -195,13 +195,13 @@ public sealed class DataverseSyncJob
 		var source = new DataverseDbSchemaDataSourceReader(
 			securityService,
 			dataverseUrl,
-			GetProjectName()) { SchemaName = GetTableName() };
+			GetTableName()) { SchemaName = GetSchemaName() };
 
 		var dest = new DbSchemaDataSourceReader(
 			securityService,
 			sqlConnectionString,
-			GetTableName(),
-			GetProjectName())
+			GetSchemaName(),
+			GetTableName())
 		{
 			OutputSqlTrace = false,
 			DoNotExecute = false,
@@ -210,7 +210,7 @@ public sealed class DataverseSyncJob
 
 		var project = new SynchronisationProject
 		{
-			ProjectName = GetProjectName() + " - Source Tracked Tables",
+			ProjectName = GetTableName() + " - Source Tracked Tables",
 			SourceData = source,
 			DestData = dest,
 			Map = source.GetDefaultDataSchema()
