@@ -79,7 +79,7 @@ namespace Belverel.MirraSql.Dataverse
                 };
 
                 var response = (RetrieveMultipleResponse)svc.Execute(request);
-                var entityCollection = (EntityCollection)response.EntityCollection;
+                var entityCollection = response.EntityCollection;
                 
                 foreach (var itemRow in entityCollection.Entities)
                 {
@@ -260,10 +260,7 @@ namespace Belverel.MirraSql.Dataverse
             }
 
             // Sort the entities list before returning it back
-            return entities.OrderBy((e) =>
-            {
-                return e;
-            }).ToList();
+            return entities.OrderBy(e => e).ToList();
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace Belverel.MirraSql.Dataverse
                 var unsyncable = new string[] { "msdyn_", "msdyncrm_", "msdynmkt_", "mspp_", "msfp_", "webresource" }.Any(prefix => table.LogicalName.StartsWith(prefix));
                 // A table is disabled when its version lookup failed, e.g. when it has no
                 // versionnumber, or when its name starts with an excluded prefix.
-                var enabled = lastVersionNumber.Item1.HasValue && !unsyncable;
+                var enabled = lastVersionNumber.LastVersionNumber.HasValue && !unsyncable;
 
                 dt.Rows.AddWithIdentifier(schemaMap, columns, (item, columnName) =>
                 {                    
@@ -71,15 +71,15 @@ namespace Belverel.MirraSql.Dataverse
                             }
                         case "VersionNumber":
                             {
-                                return lastVersionNumber.Item1;
+                                return lastVersionNumber.LastVersionNumber;
                             }
                         case "LastErrorMessage":
                             {
                                 // Failures are stored as exception XML in the row rather than
                                 // stopping the listing.
-                                if (lastVersionNumber.Item2 != null)
+                                if (lastVersionNumber.Exception != null)
                                 {
-                                    return new ExceptionWrapper<Exception>(lastVersionNumber.Item2).ExceptionXml;
+                                    return new ExceptionWrapper<Exception>(lastVersionNumber.Exception).ExceptionXml;
                                 }
                                 break;
                             }

@@ -32,11 +32,11 @@ namespace Belverel.MirraSql.Dataverse.DbSchema
 
         public override DataTableStore GetDataTable(DataTableStore dt)
         {
-            using var d = new ServiceClient(ConnectionString);
+            using var svc = new ServiceClient(ConnectionString);
 
             var req =  new RetrieveEntityRequest() { EntityFilters = EntityFilters.Entity | EntityFilters.Attributes, LogicalName = TableName };
             
-            var resp = (RetrieveEntityResponse)d.Execute(req);
+            var resp = (RetrieveEntityResponse)svc.Execute(req);
 
             // ToDictionary throws if two attributes share a LogicalName.
             Dictionary<string, AttributeMetadata> map = resp.EntityMetadata.Attributes.ToDictionary(attribute => attribute.LogicalName);
@@ -45,31 +45,31 @@ namespace Belverel.MirraSql.Dataverse.DbSchema
 
             var sourceSchema = DataverseSchemaHelper.GetDefaultDataSchema(map, metadataPrimaryId);
 
-            foreach (var i in sourceSchema.Map)
+            foreach (var item in sourceSchema.Map)
             {
                 var r = dt.NewRow();
 
-                var dataType = ToSqlType(i);
+                var dataType = ToSqlType(item);
 
                 r["Schema"] = SchemaName;
                 r["ObjectType"] = "TABLE_COLUMN";
                 r["TableName"] = TableName;
-                r["Name"] = i.ColumnName;
+                r["Name"] = item.ColumnName;
                 r["DataType"] = dataType.ToString();
-                r["Length"] = i.Length;
+                r["Length"] = item.Length;
                 // Decimal columns always get precision 16 and scale 4, whatever the source
                 // attribute allows. Every other type gets 0 for both.
                 r["Precision"] = dataType == DbSchemaColumnDataType.Decimal ? 16 : 0;
                 r["Scale"] = dataType == DbSchemaColumnDataType.Decimal ? 4 : 0;
-                r["NotNull"] = !i.AllowNull;
+                r["NotNull"] = !item.AllowNull;
                 // The literal string "None" is stored here, while the constraint row stores null.
                 r["ColumnDefault"] = "None";
                 r["IsIdentity"] = false;
                 // A unique column is marked as primary key, clustered and unique all at once.
                 // These three flags always agree on column rows.
-                r["IsPrimaryKey"] = i.Unique;
-                r["IsClustered"] = i.Unique;
-                r["IsUnique"] = i.Unique;
+                r["IsPrimaryKey"] = item.Unique;
+                r["IsClustered"] = item.Unique;
+                r["IsUnique"] = item.Unique;
                 r["Include"] = null;
                 r["Columns"] = null;
                 dt.Rows.Add(r);
@@ -86,12 +86,12 @@ namespace Belverel.MirraSql.Dataverse.DbSchema
             // The constraint name takes the first six characters of a hash over the unique column
             // names, so the same key columns always give the same name. Substring(0, 6) throws if
             // the hash string is shorter than six characters.
-            var pk_name = $"PK_{SchemaName}_{TableName}_{hashHelper.GetHashAsString(DataSchemaTypeConverter.ConvertTo<string>(uniqueColumns)).Substring(0, 6)}";
+            var primaryKeyName = $"PK_{SchemaName}_{TableName}_{hashHelper.GetHashAsString(DataSchemaTypeConverter.ConvertTo<string>(uniqueColumns)).Substring(0, 6)}";
 
             pk["Schema"] = SchemaName;
             pk["ObjectType"] = "TABLE_CONSTRAINT";
             pk["TableName"] = TableName;
-            pk["Name"] = pk_name;
+            pk["Name"] = primaryKeyName;
             pk["DataType"] = null;
             pk["Length"] = 0;
             pk["Precision"] = 0;
