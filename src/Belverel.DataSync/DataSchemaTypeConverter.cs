@@ -46,7 +46,7 @@ namespace Belverel.DataSync
 
             if (type == typeof(string[]))
             {
-                return value is string list ? list.Split(',') : IsEmptyValue<string>((IEnumerable<object>)value);
+                return value is string list ? list.Split(',') : ToArray<string>((IEnumerable<object>)value);
             }
 
             if (value is string text)
@@ -54,7 +54,7 @@ namespace Belverel.DataSync
                 text = text.Trim();
 
                 if (text.Length == 0) return null;
-                if (type == typeof(bool)) return TryConvertTo(text);
+                if (type == typeof(bool)) return ToBoolean(text);
                 if (type == typeof(Guid)) return Guid.Parse(text);
                 if (type == typeof(Date)) return new Date(DateTime.Parse(text, culture));
 
@@ -89,7 +89,7 @@ namespace Belverel.DataSync
 
         private static readonly string[] FalseStrings = { "N", "NO", "FALSE", "0" };
 
-        private static bool TryConvertTo(string s)
+        private static bool ToBoolean(string s)
         {
             foreach (var str in TrueStrings)
             {
@@ -195,7 +195,7 @@ namespace Belverel.DataSync
         /// <summary>
         /// Converts non-null items to T; returns null rather than an empty array when none remain.
         /// </summary>
-        private static T[] IsEmptyValue<T>(IEnumerable<object> items)
+        private static T[] ToArray<T>(IEnumerable<object> items)
         {
             var list = new List<T>();
 
@@ -227,7 +227,7 @@ namespace Belverel.DataSync
 
         private static float ToPercent(float value)
         {
-            return value / (float)1.0;
+            return value / 1.0f;
         }
 
         /// <summary>

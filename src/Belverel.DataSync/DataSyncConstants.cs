@@ -1,5 +1,3 @@
-using System;
-
 namespace Belverel.DataSync
 {
     public sealed class DataSyncConstants

@@ -107,7 +107,7 @@ namespace Belverel.DataSync
             {
                 // The environment variable overrides the default location; an empty value counts
                 // as unset.
-                var temp = Environment.GetEnvironmentVariable("DATASYNCSCHEMACACHEPATH");
+                var temp = Environment.GetEnvironmentVariable(DataSyncConstants.SCHEMACACHE_PATH);
 
                 if (string.IsNullOrEmpty(temp))
                 {
@@ -149,7 +149,7 @@ namespace Belverel.DataSync
         {
             get
             {
-                var temp = Environment.GetEnvironmentVariable("DATASYNCCONNECTORPATH");
+                var temp = Environment.GetEnvironmentVariable(DataSyncConstants.CONNECTOR_PATH);
 
                 if (string.IsNullOrEmpty(temp))
                 {

@@ -593,7 +593,7 @@ public sealed partial class StaticDataReaderProvider : DataReaderProviderBase
         this.connections = new List<string>(connections);
     }
 
-    public override Belverel.DataSync.DataTableStore GetDataTable(DataTableStore table)
+    public override DataTableStore GetDataTable(DataTableStore table)
     {
         var outputMapping = new DataSchemaMapping(SchemaMap, Side);
         var columns = SchemaMap.GetIncludedColumns();
