@@ -187,16 +187,16 @@ namespace Belverel.MirraSql.SqlServer
 
             var mssqlCommand = new StringBuilder();
             mssqlCommand.Append("SELECT ");
-            var i = false;
+            var separate = false;
 
             foreach (var dsi in mappedCols)
             {
-                if (i) mssqlCommand.Append(", ");
-                var mor = mapping.MapColumnToDestination(dsi);
+                if (separate) mssqlCommand.Append(", ");
+                var mappedName = mapping.MapColumnToDestination(dsi);
                 // We always quote the column, to support protected keywords etc..
-                mssqlCommand.AppendFormat("[{0}]", mor);
+                mssqlCommand.AppendFormat("[{0}]", mappedName);
 
-                i = true;
+                separate = true;
             }
 
             mssqlCommand.AppendFormat(" FROM {0}", SourceTable);
@@ -261,16 +261,16 @@ namespace Belverel.MirraSql.SqlServer
 
                 var mssqlCommand = new StringBuilder();
                 mssqlCommand.Append("SELECT ");
-                var i = false;
+                var separate = false;
 
                 foreach (var dsi in mappedCols)
                 {
-                    if (i) mssqlCommand.Append(", ");
-                    var mor = mapping.MapColumnToDestination(dsi);
+                    if (separate) mssqlCommand.Append(", ");
+                    var mappedName = mapping.MapColumnToDestination(dsi);
                     // We always quote the column, to support protected keywords etc..
-                    mssqlCommand.AppendFormat("[{0}]", mor);
+                    mssqlCommand.AppendFormat("[{0}]", mappedName);
 
-                    i = true;
+                    separate = true;
                 }
 
                 mssqlCommand.AppendFormat(" FROM {0}", SourceTable);

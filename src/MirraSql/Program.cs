@@ -80,7 +80,7 @@ internal static partial class Program
     /// </summary>
     static int DoSynchronisation(
         ParseResult pr,
-        IDataSourceSecurityService fileSecurity,
+        IDataSourceSecurityService securityService,
         SyncCli cmds,
         ConsoleDataSourceLog log,
         string configDir)
@@ -122,7 +122,7 @@ internal static partial class Program
                 }
 
                 // Before we run the main job check the connections can be verified
-                var verify = VerifyConnections(fileSecurity, new FileDataSourceLog(writer, StringResolver.ca(-557728311)), dest, profile, StringResolver.ca(-557728311));
+                var verify = VerifyConnections(securityService, new FileDataSourceLog(writer, StringResolver.ca(-557728311)), dest, profile, StringResolver.ca(-557728311));
 
                 // Verification logs into the same file writer, so any verification failure details
                 // are in the run's log even though only a short message reaches the console.
@@ -172,7 +172,7 @@ internal static partial class Program
                             // Execute the synch for the table
                             // ------------------------------------------------------
                             var operation = new DataverseSyncJob(
-                                fileSecurity, perTableLog, status,
+                                securityService, perTableLog, status,
                                 source, dest, profile, table, verbose);
                             // Schema sync is turned off when the confirm option is set and on
                             // otherwise.
