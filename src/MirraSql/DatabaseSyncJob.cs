@@ -5,7 +5,7 @@ using Belverel.MirraSql.SqlServer;
 using Belverel.MirraSql.SqlServer.DbSchema;
 
 /// <summary>
-/// Copies one schema between two database servers, schema first and then data.
+/// Copies one table between two database servers, schema first and then data.
 /// </summary>
 public sealed class DatabaseSyncJob
 {
